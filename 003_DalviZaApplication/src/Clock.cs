@@ -1,4 +1,3 @@
-using DalviZa.Domain.Ports;
 
 namespace DalviZa.Application;
 

@@ -1,7 +1,4 @@
-using DalviZa.Domain.Abstractions;
 using DalviZa.Domain.Entities;
-using DalviZa.Domain.Enums;
-using DalviZa.Domain.Repositories;
 
 namespace DalviZa.Application;
 

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace DalviZa.Domain.Entities;
 
@@ -60,6 +62,35 @@ public sealed record FolioExpiryGuess(DateOnly ExpiresOn, string Hint)
         return ExpiresOn < today ? "expired"
              : ExpiresOn <= today.AddDays(90) ? "due soon"
              : "";
+    }
+}
+
+public static class FolioExpiry
+{
+    private static readonly Regex Cue = new(
+        @"(?<hint>expir(?:es|y|y date|ing)|valid (?:until|to|through)|review (?:due|by|date)|due for review|next review)\W{0,20}?(?:on\s+|by\s+|:\s*)?(?<date>\d{4}-\d{1,2}-\d{1,2}|\d{1,2}[/.-]\d{1,2}[/.-]\d{4}|\d{1,2}\s+[A-Za-z]{3,9}\.?,?\s+\d{4})",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    private static readonly string[] Formats =
+    [
+        "yyyy-M-d", "d/M/yyyy", "d.M.yyyy", "d-M-yyyy", "d MMM yyyy", "d MMMM yyyy", "d MMM, yyyy", "d MMMM, yyyy"
+    ];
+
+    /// <summary>
+    /// Finds the first expiry, valid-until or review-due date that follows its cue in the text
+    /// (day-first dates, as written in Australia); null when there is none.
+    /// </summary>
+    public static FolioExpiryGuess? Detect(string text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        foreach (Match m in Cue.Matches(text))
+        {
+            var raw = Regex.Replace(m.Groups["date"].Value, @"\s+", " ");
+            if (DateOnly.TryParseExact(raw, Formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+                || DateOnly.TryParseExact(raw.Replace(".", ""), Formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
+                return new FolioExpiryGuess(d, m.Groups["hint"].Value.ToLowerInvariant());
+        }
+        return null;
     }
 }
 

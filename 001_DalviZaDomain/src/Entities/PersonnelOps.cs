@@ -1,5 +1,18 @@
 namespace DalviZa.Domain.Entities;
 
+/// A member of staff, with the Schedule 2/3 training dates that TrainingRules reads.
+public class StaffMember
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
+    public string Role { get; set; } = "";
+    public bool Active { get; set; } = true;
+    public string Notes { get; set; } = "";
+    public DateOnly? S2S3FirstSupplyDate { get; set; }
+    public DateOnly? S2S3InitialCompleted { get; set; }
+    public DateOnly? S2S3RefresherCompleted { get; set; }
+}
+
 public class PotencyRecord
 {
     public Guid Id { get; set; } = Guid.NewGuid();
@@ -36,6 +49,24 @@ public class AssessmentEvent
     /// </summary>
     public Guid CreatedByUserId { get; set; }
     public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
+}
+
+/// A finding recorded against an assessment event; it closes only with a corrective action.
+public class Finding
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public Guid EventId { get; set; }
+    public string RequirementRef { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Severity { get; set; } = "";
+    public Guid OwnerUserId { get; set; }
+    /// <summary>
+    /// "Open", "Actioned" or "Closed".
+    /// </summary>
+    public string State { get; set; } = "Open";
+    public string CorrectiveAction { get; set; } = "";
+    public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
+    public DateTime UpdatedAtUtc { get; set; } = DateTime.UtcNow;
 }
 
 /// <summary>

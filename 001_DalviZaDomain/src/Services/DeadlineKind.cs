@@ -12,5 +12,7 @@ public enum DeadlineKind
     /// A date this program has worked out for its own readiness.
     ProgramCalculated,
     /// A date the assessing organisation or a prescribing authority has told us.
-    ProviderConfirmed
+    ProviderConfirmed,
+    /// A date that only gives context (worked out by arithmetic); never featured as a deadline.
+    ContextOnly
 }

@@ -49,10 +49,10 @@ public static class StateMachines
     /// but can never verify or accept it.</summary>
     public static bool MayApplyReadiness(RequirementReadiness target, UserRole actor) => target switch
     {
-        RequirementReadiness.NotStarted or RequirementReadiness.InProgress => actor is UserRole.Administrator or UserRole.Surveyor or UserRole.QualityManager,
-        RequirementReadiness.ReadyForReview => actor is UserRole.Administrator or UserRole.Surveyor or UserRole.QualityManager,
-        RequirementReadiness.ManagerVerified => actor is UserRole.Administrator or UserRole.QualityManager,
-        RequirementReadiness.AssessorAccepted => actor is UserRole.Administrator or UserRole.QualityManager,
+        RequirementReadiness.NotStarted or RequirementReadiness.InProgress => actor is UserRole.OwnerAdmin or UserRole.Contributor or UserRole.ManagerReviewer,
+        RequirementReadiness.ReadyForReview => actor is UserRole.OwnerAdmin or UserRole.Contributor or UserRole.ManagerReviewer,
+        RequirementReadiness.ManagerVerified => actor is UserRole.OwnerAdmin or UserRole.ManagerReviewer,
+        RequirementReadiness.AssessorAccepted => actor is UserRole.OwnerAdmin or UserRole.ManagerReviewer,
         _ => false,
     };
 
@@ -62,10 +62,10 @@ public static class StateMachines
     /// </summary>
     public static bool MayVerifyEvidence(EvidenceReviewState target, UserRole actor) => target switch
     {
-        EvidenceReviewState.ManagerVerified => actor is UserRole.Administrator or UserRole.QualityManager,
+        EvidenceReviewState.ManagerVerified => actor is UserRole.OwnerAdmin or UserRole.ManagerReviewer,
         _ => actor != UserRole.ReviewerReadOnly,
     };
 
     public static bool MayConfirmAssessorAcceptance(UserRole actor) =>
-        actor is UserRole.Administrator or UserRole.QualityManager;
+        actor is UserRole.OwnerAdmin or UserRole.ManagerReviewer;
 }
