@@ -231,7 +231,7 @@ public partial class App : Avalonia.Application
         {
         // A fixed sample owner session is signed in so pages render with owner-level content,
         // without going through login.
-        Session = new UserSession(Guid.Empty, "owner", "Sam Sample", UserRole.Owner);
+        Session = new UserSession(Guid.Empty, "owner", "Sam Sample", UserRole.OwnerAdmin);
         // Render with the sidebar expanded.
         Config.SidebarCollapsed = false;
         var vm = new ShellViewModel();
@@ -372,7 +372,7 @@ public partial class App : Avalonia.Application
         Control? root = null;
         try
         {
-            Session = new UserSession(Guid.Empty, "owner", "Sam Sample", UserRole.Owner);
+            Session = new UserSession(Guid.Empty, "owner", "Sam Sample", UserRole.OwnerAdmin);
             var shell = new ShellViewModel();
             if (Program.RenderPage is ShellPage.Onboarding or ShellPage.Login)
             {

@@ -47,7 +47,7 @@ public class AssessorPackService
             // Scope filter: readiness must be Verified or Accepted, and applicability anything
             // except NotApplicable; ordering by Ref fixes the checklist order in the manifest.
             var verified = _workspace.RequirementRows(session)
-                .Where(r => r.Readiness is RequirementReadiness.Verified or RequirementReadiness.Accepted
+                .Where(r => r.Readiness is RequirementReadiness.ManagerVerified or RequirementReadiness.AssessorAccepted
                             && r.Applicability != Applicability.NotApplicable)
                 .OrderBy(r => r.Ref)
                 .ToList();
@@ -95,7 +95,7 @@ public class AssessorPackService
                 entries.Add(new { path = Path.GetRelativePath(staging, pdfPath).Replace('\\', '/'), sha256 = Hash(pdfPath), size = new FileInfo(pdfPath).Length });
 
                 // The evidence (managed files), only where reviewer has verified the link.
-                foreach (var link in detail.Links.Where(l => l.ReviewState == EvidenceReviewState.Verified && l.State != LinkState.Unlinked))
+                foreach (var link in detail.Links.Where(l => l.ReviewState == EvidenceReviewState.ManagerVerified && l.State != LinkState.Unlinked))
                 {
                     // Evidence is loaded untracked because the export only reads it.
                     var item = _db.EvidenceItems.AsNoTracking().FirstOrDefault(x => x.Id == link.EvidenceItemId);

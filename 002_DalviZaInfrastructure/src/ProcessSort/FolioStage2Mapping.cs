@@ -53,17 +53,17 @@ public static class FolioStage2Mapping
                 reordered.AddRange(stage1.Where((_, i) => i != idx));
                 // A NeedsReview item leaves review only when confidence reaches 0.8; between 0.6
                 // and 0.8 it stays NeedsReview.
-                return (reordered, stage1State == FolioItemState.NeedsReview && answer.AnswerConfidence < MinOverrideConfidence
-                    ? FolioItemState.NeedsReview
-                    : FolioItemState.Suggested);
+                return (reordered, stage1State == FolioItemState.MultipleCandidates && answer.AnswerConfidence < MinOverrideConfidence
+                    ? FolioItemState.MultipleCandidates
+                    : FolioItemState.Proposed);
             }
         }
 
         // High-confidence sentinel answers.
         if (answer.Choice == "multiple" && answer.AnswerConfidence >= MinOverrideConfidence && stage1.Count > 1)
-            return (stage1, FolioItemState.NeedsReview);
-        if (answer.Choice == "abstain" && answer.AnswerConfidence >= MinOverrideConfidence && stage1State != FolioItemState.Applied)
-            return (stage1, FolioItemState.Applied);
+            return (stage1, FolioItemState.MultipleCandidates);
+        if (answer.Choice == "abstain" && answer.AnswerConfidence >= MinOverrideConfidence && stage1State != FolioItemState.Abstained)
+            return (stage1, FolioItemState.Abstained);
 
         // Anything not handled above leaves stage-1's list and state unchanged.
         return (stage1, stage1State);

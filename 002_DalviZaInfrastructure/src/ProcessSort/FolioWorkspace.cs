@@ -133,8 +133,8 @@ public sealed class FolioWorkspace
         // A new scan supersedes any resumable batch for the same source directory (§Q11).
         var priors = _db.FolioBatches.Include(b => b.Items)
             .Where(b => b.SourceDirectory == sourceDirectory &&
-                (b.State == FolioBatchState.Queued || b.State == FolioBatchState.New ||
-                 b.State == FolioBatchState.Active || b.State == FolioBatchState.Cancelled ||
+                (b.State == FolioBatchState.AwaitingStart || b.State == FolioBatchState.Scanning ||
+                 b.State == FolioBatchState.Running || b.State == FolioBatchState.Cancelled ||
                  b.State == FolioBatchState.Stopped))
             .ToList();
         FolioBatch batch;
@@ -167,7 +167,7 @@ public sealed class FolioWorkspace
         }
 
         // A reused batch goes back to Queued even if it was Cancelled or Stopped.
-        batch.State = FolioBatchState.Queued;
+        batch.State = FolioBatchState.AwaitingStart;
         batch.ScanErrorsJson = JsonSerializer.Serialize(
             scan.Skipped.Select(s => new { s.SourceRelativePath, s.Reason, s.Detail }).ToList(), FolioJson.Opts);
 
@@ -196,13 +196,13 @@ public sealed class FolioWorkspace
                 SourceSha256 = sha,
                 FileBytes = f.Bytes,
                 MimeType = MimeGuess(f.Extension),
-                State = stagedShas.Contains(sha) ? FolioItemState.AlreadyHeld : FolioItemState.Queued
+                State = stagedShas.Contains(sha) ? FolioItemState.Duplicate : FolioItemState.Pending
             };
             // An item is marked AlreadyHeld when its bytes match either a published folio item or
             // an evidence library entry. ProcessBatch never picks up AlreadyHeld items.
-            if (libShas.Contains(sha) && item.State != FolioItemState.AlreadyHeld)
+            if (libShas.Contains(sha) && item.State != FolioItemState.Duplicate)
             {
-                item.State = FolioItemState.AlreadyHeld; // new path, same bytes — surface it
+                item.State = FolioItemState.Duplicate; // new path, same bytes — surface it
             }
 
             batch.Items.Add(item);
@@ -252,7 +252,7 @@ public sealed class FolioWorkspace
             return (ServiceResult.Fail("Batch not found."), 0);
         }
 
-        if (batch.State is FolioBatchState.Published or FolioBatchState.PartiallyPublished)
+        if (batch.State is FolioBatchState.Completed or FolioBatchState.PartiallyPublished)
         {
             return (ServiceResult.Fail("This batch is already finished. Scan the directory again for new or changed files."), 0);
         }
@@ -261,7 +261,7 @@ public sealed class FolioWorkspace
         var classifier = new FolioClassifier(requirements);
         // Active is saved before the loop, so an interrupted run leaves the batch showing as in
         // progress.
-        batch.State = FolioBatchState.Active;
+        batch.State = FolioBatchState.Running;
         _db.SaveChanges();
 
         int processed = 0;
@@ -271,7 +271,7 @@ public sealed class FolioWorkspace
             // retried. Failed items are retried too. WaitingOcr, Sensitive and review states are
             // never reprocessed here.
             foreach (var item in batch.Items
-                .Where(i => i.State is FolioItemState.Queued or FolioItemState.Processing or FolioItemState.Failed)
+                .Where(i => i.State is FolioItemState.Pending or FolioItemState.Processing or FolioItemState.ExtractError)
                 .ToList())
             {
                 // Cancellation is checked between items. A cancel raised inside ProcessItem is
@@ -294,11 +294,11 @@ public sealed class FolioWorkspace
 
         // This range relies on the declared order of FolioItemState. Reordering the enum changes
         // which states count as needing review.
-        var review = batch.Items.Count(i => (i.State >= FolioItemState.NeedsReview && i.State <= FolioItemState.ExtractionFailed) ||
-            i.State == FolioItemState.Failed);
+        var review = batch.Items.Count(i => (i.State >= FolioItemState.MultipleCandidates && i.State <= FolioItemState.Unreadable) ||
+            i.State == FolioItemState.ExtractError);
         // With nothing left to review, the batch is marked Published even though no copies have
         // been written to the output folder yet.
-        batch.State = review > 0 ? FolioBatchState.ReviewNeeded : FolioBatchState.Published;
+        batch.State = review > 0 ? FolioBatchState.NeedsReview : FolioBatchState.Completed;
         batch.FinishedAtUtc = DateTime.UtcNow;
         _db.SaveChanges();
         _audit.Append(session.DisplayName, session.UserId, "folio.batch.processed", AuditActor, batch.Id.ToString(),
@@ -315,7 +315,7 @@ public sealed class FolioWorkspace
             // The item is marked Failed, so it is retried on the next run once the file is back.
             if (!File.Exists(full))
             {
-                item.State = FolioItemState.Failed;
+                item.State = FolioItemState.ExtractError;
                 item.ErrorText = "Source file is gone — it may have been moved or deleted.";
                 return;
             }
@@ -328,14 +328,14 @@ public sealed class FolioWorkspace
             // WaitingOcr branch.
             if (!extracted.Ok && !extracted.NeedsOcr)
             {
-                item.State = FolioItemState.ExtractionFailed;
+                item.State = FolioItemState.Unreadable;
                 item.ErrorText = extracted.Error;
                 return;
             }
 
             if (extracted.NeedsOcr)
             {
-                item.State = FolioItemState.WaitingOcr;
+                item.State = FolioItemState.NeedsOcr;
                 // The extractor's reason is kept when it gave one. Otherwise a generic OCR note is
                 // stored.
                 item.ErrorText = extracted.Error.Length > 0
@@ -357,19 +357,19 @@ public sealed class FolioWorkspace
             // Sensitive items stop here without classification, so they carry no proposals.
             if (sensitive.Count > 0)
             {
-                item.State = FolioItemState.Sensitive;
+                item.State = FolioItemState.SensitiveHold;
                 return;
             }
 
             var proposals = classifier.Classify(t, Path.GetFileName(item.SourceRelativePath));
             // Proposals are treated as ordered best first.
             var state = proposals.Count == 0
-                ? FolioItemState.Unclassified
+                ? FolioItemState.Abstained
                 : (proposals[0].Score != 0d && proposals.Count > 1 && proposals[1].Score >= proposals[0].Score * 0.85
-                    ? FolioItemState.NeedsReview
-                    : FolioItemState.ProposalReady);
+                    ? FolioItemState.MultipleCandidates
+                    : FolioItemState.Proposed);
             // Optional stage 2 (local typed-decision model, confidence-gated, loopback-only — CONTRACT §7.8).
-            var consider = stage2 is not null && proposals.Count > 0 && state is FolioItemState.ProposalReady or FolioItemState.NeedsReview;
+            var consider = stage2 is not null && proposals.Count > 0 && state is FolioItemState.Proposed or FolioItemState.MultipleCandidates;
             if (consider)
             {
                 try
@@ -400,7 +400,7 @@ public sealed class FolioWorkspace
         }
         catch (Exception ex)
         {
-            item.State = FolioItemState.Failed;
+            item.State = FolioItemState.ExtractError;
             item.ErrorText = ex.Message;
         }
     }
@@ -523,7 +523,7 @@ public sealed class FolioWorkspace
 
         // Staged is the state PublishFolio picks up.
         item.ApprovedJson = approvedJson;
-        item.State = FolioItemState.Staged;
+        item.State = FolioItemState.Approved;
         _db.SaveChanges();
         _audit.Append(session.DisplayName, session.UserId, "folio.item.approved", AuditActor, item.Id.ToString(),
             $"destinations={string.Join(",", list.Select(a => a.Ref))}; evidence={evidenceId.ToString().Substring(0, 8)}…");
@@ -536,7 +536,7 @@ public sealed class FolioWorkspace
         var name = Path.GetFileName(relativePath).ToLowerInvariant();
         if (name.Contains("indemnity") || name.Contains("insurance") || name.Contains("certificate") || name.Contains("ahpra") || name.Contains(" registration"))
         {
-            return nameof(EvidenceKind.CompetencyCertificate);
+            return nameof(EvidenceKind.Certificate);
         }
 
         if (name.Contains("training") || name.Contains("induction") || name.Contains("in-service"))
@@ -548,10 +548,10 @@ public sealed class FolioWorkspace
         // "register".
         if (name.Contains("register") || name.Contains("log-") || name.Contains("log."))
         {
-            return nameof(EvidenceKind.FieldNote);
+            return nameof(EvidenceKind.Record);
         }
 
-        return nameof(EvidenceKind.PolicyDocument);
+        return nameof(EvidenceKind.PolicyOrSop);
     }
 
     /// <summary>Approve every ProposalReady item in the batch using its top proposal as the destination — skips items that already have evidence; items with no stored proposal count as failed. Returns (approved, failed, firstFailureReason).</summary>
@@ -573,7 +573,7 @@ public sealed class FolioWorkspace
         var ids = new List<Guid>();
         // Only ProposalReady items without evidence qualify. NeedsReview, Sensitive and other
         // states are left for individual review.
-        var candidates = batch.Items.Where(i => i.State == FolioItemState.ProposalReady && i.EvidenceItemId is null).ToList();
+        var candidates = batch.Items.Where(i => i.State == FolioItemState.Proposed && i.EvidenceItemId is null).ToList();
         foreach (var item in candidates.ToList())
         {
             try
@@ -622,7 +622,7 @@ public sealed class FolioWorkspace
         }
 
         _audit.Append(session.DisplayName, session.UserId, "folio.batch.bulk-approved", AuditActor, batchId.ToString(),
-            $"proposed approved={approved}; failed={failed}; remaining in review={batch.Items.Count(i => i.State != FolioItemState.Staged && i.State != FolioItemState.Published)}");
+            $"proposed approved={approved}; failed={failed}; remaining in review={batch.Items.Count(i => i.State != FolioItemState.Approved && i.State != FolioItemState.Published)}");
         return (approved, failed, firstFailure, ids);
     }
 
@@ -651,7 +651,7 @@ public sealed class FolioWorkspace
         var items = new List<FolioManifestItem>();
         // Published items are included, so publishing again copies earlier items afresh and lists
         // them in the new manifest.
-        foreach (var item in batch.Items.Where(i => i.State is FolioItemState.Staged or FolioItemState.Published))
+        foreach (var item in batch.Items.Where(i => i.State is FolioItemState.Approved or FolioItemState.Published))
         {
             var approved = JsonSerializer.Deserialize<List<FolioSuggestion>>(item.ApprovedJson, FolioJson.Opts) ?? new List<FolioSuggestion>();
             // Items without a linked evidence record are left out of the copies and the manifest.
@@ -689,7 +689,7 @@ public sealed class FolioWorkspace
         // Everything is assembled in the staging folder first, then published with the manifest in
         // one step.
         stager.Publish(staging, json);
-        batch.State = FolioBatchState.Published;
+        batch.State = FolioBatchState.Completed;
         batch.FinishedAtUtc = DateTime.UtcNow;
         // The manifest name is fixed, and it matches the path returned below.
         batch.ManifestRelativePath = "fenvarex-folio-manifest.json";
@@ -710,7 +710,7 @@ public sealed class FolioWorkspace
         var b = _db.FolioBatches.FirstOrDefault(x => x.Id == batchId);
         // Finished batches cannot be cancelled, and an unknown id does nothing. Neither case
         // reports back.
-        if (b is null || b.State is FolioBatchState.Published or FolioBatchState.PartiallyPublished)
+        if (b is null || b.State is FolioBatchState.Completed or FolioBatchState.PartiallyPublished)
         {
             return;
         }

@@ -512,7 +512,7 @@ public class SeedImporter
         // Only the first 10 KiB (10,240 bytes), or the whole file if it is shorter, is passed for
         // the signature check.
         var magic = bytes.AsSpan(0, Math.Min(bytes.Length, 10 * 1024)).ToArray();
-        var (ok, reason) = AttachmentStore.ValidateSignature(fileName, magic);
+        var (ok, reason, _) = AttachmentStore.ValidateSignature(fileName, magic);
         // A rejected signature is audited and the file is skipped. It does not stop the import.
         if (!ok) { _audit.Append("system", null, "document.import_rejected", "source-document", fileName, reason); return 0; }
 

@@ -56,7 +56,7 @@ public class AuthService
         var user = new AppUser
         {
             UserName = userName.Trim(), DisplayName = string.IsNullOrWhiteSpace(displayName) ? userName : displayName,
-            Role = UserRole.Owner, PassphraseSalt = salt, PassphraseHash = hash, PassphraseIterations = iters
+            Role = UserRole.OwnerAdmin, PassphraseSalt = salt, PassphraseHash = hash, PassphraseIterations = iters
         };
         db.Users.Add(user);
         db.SaveChanges();
@@ -112,7 +112,7 @@ public class AuthService
     /// <summary>Owner sets a new passphrase for another staff account.</summary>
     public ServiceResult ResetStaffPassphrase(UserSession session, string targetUserName, string newPassphrase)
     {
-        if (session.Role != UserRole.Owner)
+        if (session.Role != UserRole.OwnerAdmin)
             return ServiceResult.Fail("Only the pharmacy owner can set another account's passphrase.");
         if (string.IsNullOrWhiteSpace(newPassphrase) || newPassphrase.Length < 8)
             return ServiceResult.Fail("The new passphrase must be at least 8 characters.");
@@ -155,10 +155,10 @@ public class AuthService
 /// <summary>The signed-in account for this workstation session.</summary>
 public record UserSession(Guid UserId, string UserName, string DisplayName, UserRole Role)
 {
-    public bool CanVerify => Role is UserRole.Owner or UserRole.Admin;
+    public bool CanVerify => Role is UserRole.OwnerAdmin or UserRole.ManagerReviewer;
 
     public bool IsAuthenticated => true;
 
     /// <summary>The shared review login cannot verify a release.</summary>
-    public bool ReadOnly => Role == UserRole.Review;
+    public bool ReadOnly => Role == UserRole.ReviewerReadOnly;
 }

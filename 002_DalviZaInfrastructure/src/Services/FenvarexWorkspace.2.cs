@@ -60,9 +60,9 @@ public partial class FenvarexWorkspace
         var keys = JsonSerializer.Deserialize<List<string>>(string.IsNullOrWhiteSpace(r.InterpretationFlagsJson) ? "[]" : r.InterpretationFlagsJson) ?? new List<string>();
         // A measure whose ref contains "Rule 10" also contains "10", so only the case-insensitive
         // "Rule 10" match decides this flag.
-        if (r.RefKind == RefKind.Measure && r.Ref.Contains("10") && r.Ref.Contains("Rule 10", StringComparison.OrdinalIgnoreCase)) keys.Add("ISSUE-CANCELWINDOW");
-        if (r.RefKind == RefKind.Measure && r.Ref.Contains("Rule 8", StringComparison.OrdinalIgnoreCase)) keys.Add("ISSUE-MIDCYCLE");
-        if (r.RefKind == RefKind.Domain && r.InterpretationFlagsJson.Contains("POTENCY", StringComparison.OrdinalIgnoreCase)) keys.Add("ISSUE-POTENCY");
+        if (r.RefKind == RefKind.Rule && r.Ref.Contains("10") && r.Ref.Contains("Rule 10", StringComparison.OrdinalIgnoreCase)) keys.Add("ISSUE-CANCELWINDOW");
+        if (r.RefKind == RefKind.Rule && r.Ref.Contains("Rule 8", StringComparison.OrdinalIgnoreCase)) keys.Add("ISSUE-MIDCYCLE");
+        if (r.RefKind == RefKind.Uag && r.InterpretationFlagsJson.Contains("POTENCY", StringComparison.OrdinalIgnoreCase)) keys.Add("ISSUE-POTENCY");
         if (r.PlainSummary.Contains("potency", StringComparison.OrdinalIgnoreCase)) keys.Add("ISSUE-POTENCY");
         // Several rules can add the same key (ISSUE-POTENCY twice), so duplicates are dropped
         // before the lookup.
@@ -74,7 +74,7 @@ public partial class FenvarexWorkspace
     {
         if (session.ReadOnly) return ServiceResult.Fail("Read-only reviewer accounts cannot change applicability.");
         // Clearing back to Undecided is the only decision allowed without a reason.
-        if (decision != Applicability.Undecided && string.IsNullOrWhiteSpace(reason))
+        if (decision != Applicability.Unknown && string.IsNullOrWhiteSpace(reason))
             return ServiceResult.Fail("Setting applicability requires a recorded reason — assessors and future staff will need it.");
         var ph = EnsurePharmacy();
         var state = GetState(requirementId, ph.Id);
@@ -99,7 +99,7 @@ public partial class FenvarexWorkspace
             return ServiceResult.Fail($"Requirement cannot move from '{state.Readiness}' to '{target}'.");
         if (!StateMachines.MayApplyReadiness(target, session.Role))
             return ServiceResult.Fail($"Only Owner/Admin or Manager/Reviewer accounts can set readiness to '{target}'.");
-        if (target == RequirementReadiness.Accepted)
+        if (target == RequirementReadiness.AssessorAccepted)
         {
             if (!StateMachines.MayConfirmAssessorAcceptance(session.Role))
                 return ServiceResult.Fail("Only Owner/Admin or Manager/Reviewer accounts can record an assessor outcome.");
@@ -115,7 +115,7 @@ public partial class FenvarexWorkspace
         dbContext.SaveChanges();
         // The external reference is logged only when the target is Accepted, matching when it is
         // stored.
-        auditService.Append(session.DisplayName, session.UserId, "requirement.readiness", "requirement", requirementId.ToString(), $"to={target}" + (target == RequirementReadiness.Accepted ? "; externalRef=" + externalOutcomeRef : ""));
+        auditService.Append(session.DisplayName, session.UserId, "requirement.readiness", "requirement", requirementId.ToString(), $"to={target}" + (target == RequirementReadiness.AssessorAccepted ? "; externalRef=" + externalOutcomeRef : ""));
         return ServiceResult.Succeed();
     }
 

@@ -21,7 +21,7 @@ public partial class FenvarexWorkspace
         if (ev is null) return ServiceResult.Fail("Evidence not found.");
         if (!dbContext.Requirements.Any(r => r.Id == requirementId)) return ServiceResult.Fail("Requirement not found.");
         // Retired (superseded) evidence must not silently support anything.
-        if (ev.ReviewState == EvidenceReviewState.Superseded)
+        if (ev.ReviewState == EvidenceReviewState.Retired)
             return ServiceResult.Fail("Retired (superseded) evidence cannot be linked. Link the current version instead.");
         // A short reviewer-facing rationale is required — this is the "explain the link" PM step.
         // (Exempt when the evidence is already ManagerVerified: that is a re-link of already-accepted support.)
@@ -29,7 +29,7 @@ public partial class FenvarexWorkspace
             return ServiceResult.Fail("Add a short rationale for this link (why this document supports this requirement).");
         // Link born as Verified when the evidence is already ManagerVerified (so the requirement can
         // reach Ready); otherwise a Draft link for review first.
-        var state = ev.ReviewState == EvidenceReviewState.ManagerVerified ? LinkState.Verified : LinkState.Draft;
+        var state = ev.ReviewState == EvidenceReviewState.ManagerVerified ? LinkState.Active : LinkState.Proposed;
         // This checks for any link state, including Rejected. A pair can therefore only ever be
         // linked once.
         if (dbContext.EvidenceLinks.Any(l => l.EvidenceItemId == evidenceId && l.RequirementId == requirementId))
@@ -62,14 +62,14 @@ public partial class FenvarexWorkspace
             return ServiceResult.Fail($"Only Owner/Admin or Manager/Reviewer accounts can mark evidence '{target}'.");
         // Privacy gate: patient-identifiable material needs a recorded de-identification attestation
         // before it can be submitted for review.
-        if (target is EvidenceReviewState.SubmittedForReview && ev.ContainsPatientData
+        if (target is EvidenceReviewState.ReadyForReview && ev.ContainsPatientData
             && string.IsNullOrWhiteSpace(ev.PatientDataAttestation))
             return ServiceResult.Fail("Privacy gate: evidence contains patient data without a redaction attestation. Redact the underlying content (not a black box), replace the file, then retry.");
         ev.ReviewState = target;
         // The reviewer is recorded only on verification. A rejection keeps any earlier reviewer
         // but refreshes ReviewedAtUtc.
         ev.ReviewerUserId = target is EvidenceReviewState.ManagerVerified ? session.UserId : ev.ReviewerUserId;
-        ev.ReviewedAtUtc = target is EvidenceReviewState.ManagerVerified or EvidenceReviewState.Rejected ? DateTime.UtcNow : ev.ReviewedAtUtc;
+        ev.ReviewedAtUtc = target is EvidenceReviewState.ManagerVerified or EvidenceReviewState.NeedsRework ? DateTime.UtcNow : ev.ReviewedAtUtc;
         // A null note keeps the previous note. An empty string overwrites it.
         ev.ReviewNote = note ?? ev.ReviewNote;
         // Verifying the document also accepts its links to requirements (single decision).
@@ -77,8 +77,8 @@ public partial class FenvarexWorkspace
         {
             // Only Draft links are promoted. Rejected links stay rejected even when the document
             // is verified.
-            foreach (var l in dbContext.EvidenceLinks.Where(l => l.EvidenceItemId == evidenceId && l.State == LinkState.Draft))
-                l.State = LinkState.Verified;
+            foreach (var l in dbContext.EvidenceLinks.Where(l => l.EvidenceItemId == evidenceId && l.State == LinkState.Proposed))
+                l.State = LinkState.Active;
         }
         dbContext.SaveChanges();
         auditService.Append(session.DisplayName, session.UserId, "evidence.review", "evidence", evidenceId.ToString(), $"to={target}; note={note}");
@@ -109,18 +109,18 @@ public partial class FenvarexWorkspace
 
         // Only ManagerVerified items reach this point, so this is the single path from verified to
         // Superseded. A superseded item is refused by LinkEvidence.
-        old.ReviewState = EvidenceReviewState.Superseded;
+        old.ReviewState = EvidenceReviewState.Retired;
         old.SupersededById = newId;
         old.SupersededReason = reason;
         // Both items are re-indexed before SaveChanges. The indexer may read the store before the
         // new state is written.
         corpusIndexer?.IndexEvidence(old.Id);   // retired
         corpusIndexer?.IndexEvidence(@new.Id);  // replacement
-        var affected = dbContext.EvidenceLinks.Where(l => l.EvidenceItemId == oldId && l.State != LinkState.Rejected).ToList();
+        var affected = dbContext.EvidenceLinks.Where(l => l.EvidenceItemId == oldId && l.State != LinkState.Superseded).ToList();
         // Each link is marked Rejected here, before any task is raised. The duplicate check in
         // LinkEvidence matches any existing link, so a rejected link to this old item still blocks
         // relinking the same pair.
-        foreach (var l in affected) l.State = LinkState.Rejected; // links to retired evidence are no longer valid
+        foreach (var l in affected) l.State = LinkState.Superseded; // links to retired evidence are no longer valid
         foreach (var l in affected)
         {
             // A requirement row may be absent; the task title then falls back to the word
@@ -153,8 +153,8 @@ public partial class FenvarexWorkspace
     private Guid EnsurePharmacyOwner()
     {
         EnsurePharmacy(false);
-        var o = dbContext.Users.FirstOrDefault(u => u.Role == UserRole.Owner);
-        if (o is null) { o = new AppUser { UserName = "owner", DisplayName = "Pharmacy Owner", Role = UserRole.Owner, PassphraseHash = "-" }; dbContext.Users.Add(o); dbContext.SaveChanges(); }
+        var o = dbContext.Users.FirstOrDefault(u => u.Role == UserRole.OwnerAdmin);
+        if (o is null) { o = new AppUser { UserName = "owner", DisplayName = "Pharmacy Owner", Role = UserRole.OwnerAdmin, PassphraseHash = "-" }; dbContext.Users.Add(o); dbContext.SaveChanges(); }
         return o.Id;
     }
 
@@ -163,8 +163,8 @@ public partial class FenvarexWorkspace
     /// describe documents, not links. Callers should not treat either as a real link.
     /// </summary>
     public List<EvidenceLinkRow> EvidenceAwaitingReview() =>
-        dbContext.EvidenceItems.AsNoTracking().Where(e => e.ReviewState == EvidenceReviewState.SubmittedForReview)
-            .Select(e => new EvidenceLinkRow(Guid.Empty, e.Id, e.Title, e.Kind, e.ReviewState, LinkState.Verified,
+        dbContext.EvidenceItems.AsNoTracking().Where(e => e.ReviewState == EvidenceReviewState.ReadyForReview)
+            .Select(e => new EvidenceLinkRow(Guid.Empty, e.Id, e.Title, e.Kind, e.ReviewState, LinkState.Active,
                 e.FileName, e.Sha256, e.FileBytes, e.EffectiveFrom, e.EffectiveTo, "", "", e.ContainsPatientData))
             .ToList();
 
@@ -213,9 +213,9 @@ public partial class FenvarexWorkspace
         if (t is null) return ServiceResult.Fail("Task not found.");
         // Only Open tasks can be completed. Completed and Cancelled tasks are refused with
         // distinct messages.
-        if (t.State == TaskState.Completed) return ServiceResult.Fail("Task is already complete.");
+        if (t.State == TaskState.Done) return ServiceResult.Fail("Task is already complete.");
         if (t.State == TaskState.Cancelled) return ServiceResult.Fail("Cancelled tasks cannot be completed.");
-        t.State = TaskState.Completed;
+        t.State = TaskState.Done;
         t.CompletedAtUtc = DateTime.UtcNow; t.CompletedByUserId = session.UserId; t.CompletionNote = note;
         dbContext.SaveChanges();
         auditService.Append(session.DisplayName, session.UserId, "task.completed", "task", taskId.ToString(), note);

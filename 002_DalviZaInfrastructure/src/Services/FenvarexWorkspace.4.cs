@@ -78,7 +78,7 @@ public partial class FenvarexWorkspace
         if (string.IsNullOrWhiteSpace(title)) return ServiceResult.Fail("Give the schedule a title.");
         // Zero or negative intervals are refused for Custom. For other cadences CustomDays is
         // stored as 0 whatever was passed.
-        if (cadence == RecurrenceCadence.Custom && customDays < 1)
+        if (cadence == RecurrenceCadence.CustomDays && customDays < 1)
             return ServiceResult.Fail("Custom cadence needs an interval of at least 1 day.");
         var def = new RecurringTaskDef
         {
@@ -88,7 +88,7 @@ public partial class FenvarexWorkspace
             EquipmentId = equipmentId,
             AssignedToUserId = assignedTo,
             Cadence = cadence,
-            CustomDays = cadence == RecurrenceCadence.Custom ? customDays : 0,
+            CustomDays = cadence == RecurrenceCadence.CustomDays ? customDays : 0,
             AnchorDate = anchor,
             Priority = priority,
             CreatedByUserId = session.UserId

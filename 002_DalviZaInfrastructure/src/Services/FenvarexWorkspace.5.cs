@@ -219,7 +219,7 @@ public partial class FenvarexWorkspace
         var list = new List<DeadlineInfo>();
         // Only requirements still waiting on evidence get a checkpoint. It is recomputed on each
         // call, so it always lies 14 days after today: viewed on 1 March, it reads 15 March.
-        if (state.Readiness is RequirementReadiness.NeedsEvidence or RequirementReadiness.EvidenceInReview)
+        if (state.Readiness is RequirementReadiness.InProgress or RequirementReadiness.ReadyForReview)
         {
             list.Add(DeadlineInfo.Internal(
                 DateOnly.FromDateTime(DateTime.Today).AddDays(14),
@@ -270,7 +270,7 @@ public partial class FenvarexWorkspace
             rows.Add(DeadlineInfo.Calculated(conservativeCancel,
                 "ISSUE-CANCELWINDOW (conservative planning)",
                 "Last date to change/cancel this assessment without an assumed cancellation fee — PLANNING ONLY: sources disagree (10 business days per Rule 10 vs 10 calendar days per Assessments Policy/Fees page)",
-                planningOnly: true, disputeId: "ISSUE-CANCELWINDOW"));
+                planningOnly: true, issueKey: "ISSUE-CANCELWINDOW"));
         }
         if (p.CycleStartDate is { } cycle)
         {
@@ -278,7 +278,7 @@ public partial class FenvarexWorkspace
             var (mcStart, mcEnd) = DeadlineCalculator.ConservativeMidCycleWindow(cycle);
             rows.Add(DeadlineInfo.Calculated(mcStart, "ISSUE-MIDCYCLE (conservative planning)",
                 $"Mid-Cycle Review window under the conservative reading (months 15–21, Rule 8 + T&C definition). Window: {mcStart:dd MMM yyyy} – {mcEnd:dd MMM yyyy}. PLANNING ONLY — sources disagree.",
-                planningOnly: true, disputeId: "ISSUE-MIDCYCLE"));
+                planningOnly: true, issueKey: "ISSUE-MIDCYCLE"));
             // Annual attestation rows (T&C Clause 5c) for the first three cycle years.
             for (int i = 0; i < 3; i++)
                 rows.Add(DeadlineInfo.Calculated(cycle.AddYears(i),
@@ -299,5 +299,5 @@ public partial class FenvarexWorkspace
     /// included, except those of the first date class.
     /// </summary>
     public List<DeadlineInfo> TodayDeadlineCandidates(DateOnly today) =>
-        PharmacyDeadlines(true).Where(d => d.Kind != DateClass.ArithmeticOnly).ToList();
+        PharmacyDeadlines(true).Where(d => d.Kind != DeadlineKind.ContextOnly).ToList();
 }

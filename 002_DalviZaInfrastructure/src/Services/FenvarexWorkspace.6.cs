@@ -14,12 +14,12 @@ public partial class FenvarexWorkspace
     {
         var ph = EnsurePharmacy();
         // Remote-Review kind requirements
-        var remIds = dbContext.Requirements.AsNoTracking().Where(r => r.RefKind == RequirementRefKind.Remote).Select(r => r.Id).ToList();
+        var remIds = dbContext.Requirements.AsNoTracking().Where(r => r.RefKind == RefKind.Surveillance).Select(r => r.Id).ToList();
         var states = dbContext.RequirementStates.AsNoTracking().Where(s => s.PharmacyId == ph.Id && remIds.Contains(s.RequirementId)).ToList();
         // Counts distinct requirements with at least one non-suggested link, so several links to
         // one requirement count once. This query is not filtered by pharmacy, unlike the states
         // query.
-        var lodgedIds = dbContext.EvidenceLinks.AsNoTracking().Where(l => remIds.Contains(l.RequirementId) && l.State != LinkState.Suggested)
+        var lodgedIds = dbContext.EvidenceLinks.AsNoTracking().Where(l => remIds.Contains(l.RequirementId) && l.State != LinkState.Proposed)
             .Select(l => l.RequirementId).Distinct().Count();
 
         var nextVisit = dbContext.AssessmentEvents.AsNoTracking()
@@ -32,8 +32,8 @@ public partial class FenvarexWorkspace
         // remote requirements with no state row for this pharmacy count only toward the total.
         return new RemoteRoundSummary(remIds.Count,
             lodgedIds,
-            states.Count(s => s.Readiness == RequirementReadiness.NoEvidence || s.Readiness == RequirementReadiness.EvidenceAdded),
-            states.Count(s => s.Readiness == RequirementReadiness.MeetingByEvidence || s.Readiness == RequirementReadiness.NotMet),
+            states.Count(s => s.Readiness == RequirementReadiness.NotStarted || s.Readiness == RequirementReadiness.InProgress),
+            states.Count(s => s.Readiness == RequirementReadiness.ManagerVerified || s.Readiness == RequirementReadiness.AssessorAccepted),
             nextLine);
     }
 
@@ -44,7 +44,7 @@ public partial class FenvarexWorkspace
         // The total counts every requirement with no pharmacy filter, while the achieved count is
         // for this pharmacy only.
         var total = dbContext.Requirements.Count();
-        var achieved = dbContext.RequirementStates.AsNoTracking().Count(s => s.PharmacyId == ph.Id && s.Readiness == RequirementReadiness.MeetingByEvidence);
+        var achieved = dbContext.RequirementStates.AsNoTracking().Count(s => s.PharmacyId == ph.Id && s.Readiness == RequirementReadiness.ManagerVerified);
         return (achieved, total);
     }
 
@@ -104,12 +104,12 @@ public partial class FenvarexWorkspace
             // Staff with neither S2/S3 completion recorded are skipped entirely rather than shown
             // as overdue.
             if (s.S2S3InitialCompleted == null && s.S2S3RefresherCompleted == null) continue;
-            var (due, _, _) = TrainingRules.RefresherStatus(s, today);
+            var (due, _) = TrainingRules.RefresherStatus(s, today);
             rows.Add(new(s.Id, "People", "people", $"{s.Name} — S2/S3 refresher", s.Role, "Recertify", due, s.Name, ""));
         }
 
         foreach (var x in dbContext.EvidenceItems.AsNoTracking()
-            .Where(x => x.EffectiveTo != null && x.ReviewState != EvidenceReviewState.Superseded).ToList())
+            .Where(x => x.EffectiveTo != null && x.ReviewState != EvidenceReviewState.Retired).ToList())
             if (x.EffectiveTo is { } to && to >= lookback && to <= horizon)
                 rows.Add(new(x.Id, "Evidence", "documents", x.Title, x.Kind.ToString(), "Expires", to, "", x.ReviewState.ToString()));
 
@@ -122,11 +122,11 @@ public partial class FenvarexWorkspace
             if (e.ScheduledDate >= today.AddDays(-30) && e.ScheduledDate <= horizon)
                 rows.Add(new(e.Id, "Program", "program", $"Assessment — {e.Kind}", e.State, "Attend", e.ScheduledDate, "", ""));
 
-        // PharmacyDeadlines is asked for past entries too, but only attestation dates from today
+        // PharmacyDeadlines is asked for planning-only entries too, but only attestation dates from today
         // up to the horizon are kept; the 90-day lookback does not apply here. Each row gets a
         // fresh Guid, so its Id differs on every read and cannot be used to match rows between
         // calls.
-        foreach (var d in PharmacyDeadlines(includePast: true).Where(d => d.Source.StartsWith("T&C Clause 5c")).ToList())
+        foreach (var d in PharmacyDeadlines(includePlanningOnly: true).Where(d => d.Source.StartsWith("T&C Clause 5c")).ToList())
             if (d.Date >= today && d.Date <= horizon)
                 rows.Add(new(Guid.NewGuid(), "Program", "program", "Annual attestation statement", "T&C Clause 5c", "Lodge", d.Date, "", ""));
 

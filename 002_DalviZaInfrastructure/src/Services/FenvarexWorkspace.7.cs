@@ -11,12 +11,12 @@ public partial class FenvarexWorkspace
     public List<RoundPackItem> SurveillanceRoundPackItems()
     {
         var ph = EnsurePharmacy(false);
-        var rems = dbContext.Requirements.AsNoTracking().Where(r => r.RefKind == Domain.Enums.RequirementKind.Surveillance).OrderBy(r => r.Ref).ToList();
+        var rems = dbContext.Requirements.AsNoTracking().Where(r => r.RefKind == Domain.RefKind.Surveillance).OrderBy(r => r.Ref).ToList();
         var remIds = rems.Select(r => r.Id).ToList();
         var owners = dbContext.Users.AsNoTracking().ToDictionary(u => u.Id, u => u.DisplayName);
         var states = dbContext.RequirementStates.AsNoTracking().Where(s => s.PharmacyId == ph.Id).ToDictionary(s => s.RequirementId);
         var examples = dbContext.RequirementEvidenceExamples.AsNoTracking().Where(e => remIds.Contains(e.RequirementId)).ToList();
-        var links = dbContext.EvidenceLinks.AsNoTracking().Where(l => remIds.Contains(l.RequirementId) && l.State != Domain.Enums.LinkState.Stale)
+        var links = dbContext.EvidenceLinks.AsNoTracking().Where(l => remIds.Contains(l.RequirementId) && l.State != Domain.LinkState.Superseded)
                         .Join(dbContext.EvidenceItems.AsNoTracking(), l => l.EvidenceItemId, e => e.Id, (l, e) => new { l.RequirementId, e.Title, e.FileName, e.ReviewState, e.EffectiveFrom, e.EffectiveTo }).ToList();
         var packs = new List<RoundPackItem>();
         foreach (var r in rems)
@@ -51,11 +51,11 @@ public partial class FenvarexWorkspace
         var applicable = states.Count(s => s.Applicability != Domain.Applicability.NotApplicable);
         // This counts distinct requirements with at least one non-stale link across all links,
         // with no filter by pharmacy.
-        var withEvidence = dbContext.EvidenceLinks.AsNoTracking().Where(l => l.State != Domain.Enums.LinkState.Stale).Select(l => l.RequirementId).Distinct().Count();
-        var ready = states.Count(s => s.Readiness == Domain.RequirementReadiness.Ready);
-        var staleEv = dbContext.EvidenceItems.Count(e => e.ReviewState == Domain.EvidenceReviewState.Stale);
+        var withEvidence = dbContext.EvidenceLinks.AsNoTracking().Where(l => l.State != Domain.LinkState.Superseded).Select(l => l.RequirementId).Distinct().Count();
+        var ready = states.Count(s => s.Readiness == Domain.RequirementReadiness.ManagerVerified);
+        var staleEv = dbContext.EvidenceItems.Count(e => e.ReviewState == Domain.EvidenceReviewState.ReadyForReview);
         var today = Application.Clock.Today();
-        var overdue = dbContext.Tasks.Count(t => t.State == Domain.Enums.TaskState.Open && t.DueDate != null && t.DueDate < today);
+        var overdue = dbContext.Tasks.Count(t => t.State == Domain.TaskState.Open && t.DueDate != null && t.DueDate < today);
         var issues = dbContext.InterpretationIssues.AsNoTracking().ToList();
         return new Application.JourneySnapshot(
             total, applicable, assigned, withEvidence, ready,
@@ -69,13 +69,13 @@ public partial class FenvarexWorkspace
     public List<Application.SupersessionRow> SupersessionReview()
     {
         var rows = new List<Application.SupersessionRow>();
-        foreach (var old in dbContext.EvidenceItems.AsNoTracking().Where(e => e.ReviewState == Domain.EvidenceReviewState.Superseded))
+        foreach (var old in dbContext.EvidenceItems.AsNoTracking().Where(e => e.ReviewState == Domain.EvidenceReviewState.Retired))
         {
             // Items with no SupersededById, or whose replacement id is no longer found, show the
             // placeholder title.
             var newer = old.SupersededById is { } nid ? dbContext.EvidenceItems.AsNoTracking().FirstOrDefault(e => e.Id == nid) : null;
-            int staleLinks = dbContext.EvidenceLinks.Count(l => l.EvidenceItemId == old.Id && l.State == Domain.Enums.LinkState.Stale);
-            int opens = dbContext.Tasks.Count(t => t.EvidenceItemId == old.Id && t.State == Domain.Enums.TaskState.Open);
+            int staleLinks = dbContext.EvidenceLinks.Count(l => l.EvidenceItemId == old.Id && l.State == Domain.LinkState.Superseded);
+            int opens = dbContext.Tasks.Count(t => t.EvidenceItemId == old.Id && t.State == Domain.TaskState.Open);
             rows.Add(new Application.SupersessionRow(old.Id, old.Title, old.SupersededReason, newer?.Title ?? "(no replacement recorded)", staleLinks, opens));
         }
         // Rows with open tasks come first (false sorts before true), then alphabetically by old

@@ -13,6 +13,9 @@ public partial class FenvarexWorkspace
     /// </summary>
     public partial record TodayObligation
     {
+        private readonly DateOnly? due = Due;
+        private readonly string owner = Owner, evidenceState = EvidenceState;
+
         /// <summary>
         /// Null when the obligation has no due date; the init accessor stores into the backing
         /// field, so the value is fixed once the record is built.
@@ -72,7 +75,7 @@ public partial class FenvarexWorkspace
     /// Derived equality: no member is an identity.
     /// </summary>
     public record RoundPackItem(string Ref, string Title, string Wording, string PlainSummary,
-        IReadOnlyList<(string label, bool passes)> ExpectedExamples, string Notes,
+        IReadOnlyList<(string Text, bool Required)> ExpectedExamples, string Notes,
         string NextAction, string Readiness, string Applicability, string OwnerName,
-        IReadOnlyList<(string id, string name, string kind, string integrity)> Evidence);
+        IReadOnlyList<(string Label, string File, string Effective, string Review)> Evidence);
 }

@@ -1,3 +1,4 @@
+using DalviZa.Domain.Entities;
 using DiffPlex.DiffBuilder;
 using DiffPlex.DiffBuilder.Model;
 

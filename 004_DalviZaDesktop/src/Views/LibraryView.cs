@@ -178,7 +178,7 @@ public class LibraryView : UserControl, IPageSearchFocus
             }
             // Success is reported only when every document indexed. With no documents at all, 0
             // equals 0 and the success message is shown.
-            _resultBar.Show(done == all.Count ? NoticeTone.Success : NoticeTone.Warn,
+            _resultBar.Show(done == all.Count ? NoticeTone.Ok : NoticeTone.Info,
                 $"Indexed {done} documents ({pagesTotal} pages). The full corpus text is now searchable.",
                 $"Indexed {done} of {all.Count} documents ({pagesTotal} pages); {failed} failed; first failure: {firstErr}");
             Load();
@@ -266,7 +266,7 @@ public class LibraryView : UserControl, IPageSearchFocus
                 if (b2 == null || !int.TryParse(b2, out int bi) || bi < 1 || bi > docs.Count) return;
                 var (ok, err, header, lines) = DalviZa.Infrastructure.Services.SourceCompare.DiffDocuments(
                     App.TextIndex, docs[ai - 1], docs[bi - 1]);
-                _resultBar.Show(ok ? NoticeTone.Success : NoticeTone.Warn, ok ? header : err);
+                _resultBar.Show(ok ? NoticeTone.Ok : NoticeTone.Info, ok ? header : err);
                 // At most 150 diff lines are listed. Longer diffs are cut off without any notice.
                 _diffLines.ItemsSource = lines.Take(150).Select(l => new DiffRow(l)).ToList();
             };

@@ -172,10 +172,10 @@ public class PrintCentreView : UserControl
         // Takes the first Rendered entry in the list RecentJobs returns. If none of the 30 is
         // Rendered, the previous id and path stay as they were, so Send keeps pointing at the last
         // render this view knows of.
-        _lastRenderedJob = jobs.FirstOrDefault(j => j.State == PrintJobState.Rendered)?.Id ?? _lastRenderedJob;
+        _lastRenderedJob = jobs.FirstOrDefault(j => j.State == PrintJobState.Prepared)?.Id ?? _lastRenderedJob;
         // The job stores only a file name relative to AppData.PdfDir; the full path is rebuilt
         // here the same way RenderAsync builds it.
-        _lastRenderedPdf = jobs.FirstOrDefault(j => j.State == PrintJobState.Rendered)?.PdfRelativePath is { } rel
+        _lastRenderedPdf = jobs.FirstOrDefault(j => j.State == PrintJobState.Prepared)?.PdfRelativePath is { } rel
             ? Path.Combine(AppData.PdfDir, rel) : _lastRenderedPdf;
         return jobs.Select(j => new JobRow(j.Id, j.CreatedAtUtc.ToLocalTime().ToString("dd MMM yyyy h:mm tt"), j.Title,
             j.PrinterName, j.Copies.ToString(), j.State.ToString(), j.ResultDetail)).ToList();
@@ -240,7 +240,7 @@ public class PrintCentreView : UserControl
             {
                 new TextBlock { Classes = { "h3" }, Text = "Preview" },
                 new TextBlock { Text = job.Title, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap },
-                Ui.Row(6, Ui.Chip(job.State.ToString(), job.State == PrintJobState.Rendered ? "info" : job.State == PrintJobState.Submitted ? "ok" : "bad")),
+                Ui.Row(6, Ui.Chip(job.State.ToString(), job.State == PrintJobState.Prepared ? "info" : job.State == PrintJobState.SentToPrinter ? "ok" : "bad")),
                 new StackPanel { Spacing = 2,
                     Children =
                     {
@@ -305,7 +305,7 @@ public class PrintCentreView : UserControl
                 var bytes = App.Composer.Compose(model);
                 var job = new PrintJob { DocumentKind = "RequirementChecklist", Title = detail.Requirement.Ref + " · " + variant,
                     SubjectId = detail.Requirement.Id, PrinterName = printerName, Copies = copies, Duplex = duplex,
-                    State = PrintJobState.Rendered, ActorUserId = App.Session?.UserId ?? Guid.Empty };
+                    State = PrintJobState.Prepared, ActorUserId = App.Session?.UserId ?? Guid.Empty };
                 // The file name comes from the job id. ReprintSelected rebuilds the path from the
                 // id alone, so both places must use this pattern.
                 var file = $"job-{job.Id}.pdf"; job.PdfRelativePath = file;
@@ -363,7 +363,7 @@ public class PrintCentreView : UserControl
                 var bytes = App.Composer.ComposeRoundPack(model);
                 var job = new PrintJob { DocumentKind = "RemoteRoundPack", Title = $"Remote assessment round pack · {items.Count} items",
                     PrinterName = printerName, Copies = copies, Duplex = duplex,
-                    State = PrintJobState.Rendered, ActorUserId = App.Session.UserId };
+                    State = PrintJobState.Prepared, ActorUserId = App.Session.UserId };
                 var file = $"job-{job.Id}.pdf"; job.PdfRelativePath = file;
                 File.WriteAllBytes(Path.Combine(AppData.PdfDir, file), bytes);
                 App.Printer.RecordJob(job).GetAwaiter().GetResult();
@@ -389,7 +389,7 @@ public class PrintCentreView : UserControl
         var outcome = App.Printer.SubmitToPrinter(_lastRenderedPdf, printer, _copies, _duplex.IsChecked == true);
         // There is exactly one submission attempt. A failure is recorded and never retried, to
         // avoid a second paper copy.
-        var newState = outcome.Ok ? PrintJobState.Submitted : PrintJobState.Failed;
+        var newState = outcome.Ok ? PrintJobState.SentToPrinter : PrintJobState.Failed;
         // This blocks the UI thread until the state update completes.
         App.Printer.UpdateJobState(_lastRenderedJob, newState, outcome.detail).GetAwaiter().GetResult();
         _resultBar.Show(outcome.Ok, outcome.detail);
@@ -411,7 +411,7 @@ public class PrintCentreView : UserControl
         // happens but nothing is recorded.
         var existing = App.Db.PrintJobs.FirstOrDefault(j => j.Id == row.Id);
         // The "(re-print)" suffix sets this detail apart from the first submission's detail.
-        if (existing is not null) App.Printer.UpdateJobState(row.Id, outcome.Ok ? PrintJobState.Submitted : PrintJobState.Failed, outcome.detail + " (re-print)").GetAwaiter().GetResult();
+        if (existing is not null) App.Printer.UpdateJobState(row.Id, outcome.Ok ? PrintJobState.SentToPrinter : PrintJobState.Failed, outcome.detail + " (re-print)").GetAwaiter().GetResult();
         _resultBar.Show(outcome.Ok, outcome.detail);
         LoadJobs();
     }

@@ -70,11 +70,11 @@ public sealed class ScheduleDialog : RegisterDialogBase
         Cadence = _cadence.SelectedIndex switch
         {
             0 => RecurrenceCadence.Weekly, 1 => RecurrenceCadence.Fortnightly, 3 => RecurrenceCadence.Quarterly,
-            4 => RecurrenceCadence.Yearly, 5 => RecurrenceCadence.Custom, _ => RecurrenceCadence.Monthly
+            4 => RecurrenceCadence.PerAnnum, 5 => RecurrenceCadence.CustomDays, _ => RecurrenceCadence.Monthly
         };
         // The interval was already validated above, so Math.Max(1, c) only enforces the same floor
         // again. For non-custom cadences CustomDays keeps its previous value, 30 by default.
-        if (Cadence == RecurrenceCadence.Custom) { int.TryParse(_custom.Text, out var c); CustomDays = Math.Max(1, c); }
+        if (Cadence == RecurrenceCadence.CustomDays) { int.TryParse(_custom.Text, out var c); CustomDays = Math.Max(1, c); }
         // A cleared picker leaves Anchor at its field value, which is today's date unless an
         // earlier save set it. DateTime drops the offset, so the picked local calendar day is the
         // one kept.

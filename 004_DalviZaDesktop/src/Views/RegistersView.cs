@@ -183,7 +183,7 @@ public class RegistersView : UserControl
         // The null first argument is passed the same way as in Load. Generation is idempotent, so
         // a repeat click right after Load usually returns 0 and shows the info notice.
         var n = App.Workspace.GenerateRecurringOccurrences(null, App.Session);
-        _resultBar.Show(n > 0 ? NoticeTone.Success : NoticeTone.Info,
+        _resultBar.Show(n > 0 ? NoticeTone.Ok : NoticeTone.Info,
             n > 0 ? $"{n} occurrence(s) generated (idempotent: reopening never duplicates)." : "Nothing new to generate.");
         Load();
     }
@@ -429,7 +429,7 @@ public class RegistersView : UserControl
         // the selected row.
         _defs.ItemsSource = App.Workspace.RecurringDefs().Select(d => new DefRow(
             d.Id, d.Title,
-            d.Cadence == RecurrenceCadence.Custom ? $"every {d.CustomDays} days" : d.Cadence.ToString(),
+            d.Cadence == RecurrenceCadence.CustomDays ? $"every {d.CustomDays} days" : d.Cadence.ToString(),
             d.AnchorDate.ToString("dd MMM yyyy"),
             users.GetValueOrDefault(d.AssignedToUserId, d.AssignedToUserId == Guid.Empty ? "(unassigned)" : "(unknown)"),
             d.EquipmentId is { } eq ? eqById.GetValueOrDefault(eq, "?") : "",

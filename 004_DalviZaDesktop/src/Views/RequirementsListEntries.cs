@@ -102,14 +102,14 @@ public record RequirementItem
         Tone = r.Applicability switch
         {
             Applicability.NotApplicable => "neutral",
-            _ => r.Readiness switch { RequirementReadiness.AllVerified or RequirementReadiness.Decided => "ok", RequirementReadiness.OperationalReady => "review", RequirementReadiness.CompileStarted => "warn", _ => "neutral" },
+            _ => r.Readiness switch { RequirementReadiness.ManagerVerified or RequirementReadiness.AssessorAccepted => "ok", RequirementReadiness.ReadyForReview => "review", RequirementReadiness.InProgress => "warn", _ => "neutral" },
         };
         // Readiness word ignores applicability, so a not-applicable requirement can read
         // "verified" while its tone stays neutral.
         ReadinessWord = r.Readiness switch
         {
-            RequirementReadiness.CompileStarted => "in progress", RequirementReadiness.OperationalReady => "ready for review",
-            RequirementReadiness.AllVerified => "verified", RequirementReadiness.Decided => "assessor outcome recorded", _ => "not started",
+            RequirementReadiness.InProgress => "in progress", RequirementReadiness.ReadyForReview => "ready for review",
+            RequirementReadiness.ManagerVerified => "verified", RequirementReadiness.AssessorAccepted => "assessor outcome recorded", _ => "not started",
         };
         // Source title stays empty here because the constructor never sets it.
         OwnerUnassigned = r.OwnerUnassigned;

@@ -373,15 +373,15 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
                 }
                 break;
             case 1: // Round — remote round requirements
-                Section("Remote round", _items.Where(i => i.RefKind == RefKind.RemoteRound).ToList(), "Brush.Ink");
+                Section("Remote round", _items.Where(i => i.RefKind == RefKind.Surveillance).ToList(), "Brush.Ink");
                 if (!_collapsedSections.Contains("Remote round"))
-                    foreach (var r in _items.Where(i => i.RefKind == RefKind.RemoteRound)
+                    foreach (var r in _items.Where(i => i.RefKind == RefKind.Surveillance)
                                  .OrderBy(i => i.Ref, RefOrder.Comparer)) Lead(r);
                 break;
             case 2: // Readiness — readiness list requirements
-                Section("Readiness list", _items.Where(i => i.RefKind == RefKind.ReadinessRequirement).ToList(), "Brush.Ink");
+                Section("Readiness list", _items.Where(i => i.RefKind == RefKind.Hitlist).ToList(), "Brush.Ink");
                 if (!_collapsedSections.Contains("Readiness list"))
-                    foreach (var r in _items.Where(i => i.RefKind == RefKind.ReadinessRequirement)
+                    foreach (var r in _items.Where(i => i.RefKind == RefKind.Hitlist)
                                  .OrderBy(i => i.Ref, RefOrder.Comparer)) Lead(r);
                 break;
             default: // Rules — program rules, T&Cs, policies, obligations, in their own cards
@@ -626,7 +626,7 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
             .With(k => { k.Classes.Add("eyebrow"); k.Foreground = Ui.Br("Brush.Muted"); }));
         panel.Children.Add(new TextBlock { Text = t.Title }
             .With(tb => { tb.Classes.Add("title2"); tb.TextWrapping = Avalonia.Media.TextWrapping.Wrap; }));
-        if (t.Basis == DisplayTitleBasis.PlainEnglish)
+        if (t.Basis == DisplayTitleBasis.Wording)
         {
             panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal }.With(row =>
             {
@@ -680,8 +680,8 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
         {
             RequirementReadiness.NotStarted => 0,
             RequirementReadiness.InProgress => 1,
-            RequirementReadiness.ReadyForManagerReview => 2,
-            RequirementReadiness.Verified or RequirementReadiness.AssessorOutcomeRecorded => 3,
+            RequirementReadiness.ReadyForReview => 2,
+            RequirementReadiness.ManagerVerified or RequirementReadiness.AssessorAccepted => 3,
             _ => 0,
         };
 
@@ -731,10 +731,10 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
         var (current, next, label, hue) = d.State.Readiness switch
         {
             RequirementReadiness.NotStarted => (RequirementReadiness.NotStarted, RequirementReadiness.InProgress, "Mark in progress", "primary"),
-            RequirementReadiness.InProgress => (RequirementReadiness.InProgress, RequirementReadiness.ReadyForManagerReview, "Ready for manager review", "primary"),
-            RequirementReadiness.ReadyForManagerReview => (RequirementReadiness.ReadyForManagerReview, RequirementReadiness.Verified, "Manager verifies", "verify"),
-            RequirementReadiness.Verified => (RequirementReadiness.Verified, RequirementReadiness.AssessorOutcomeRecorded, "Record assessor outcome", "verify"),
-            _ => (RequirementReadiness.AssessorOutcomeRecorded, RequirementReadiness.AssessorOutcomeRecorded, "", ""),
+            RequirementReadiness.InProgress => (RequirementReadiness.InProgress, RequirementReadiness.ReadyForReview, "Ready for manager review", "primary"),
+            RequirementReadiness.ReadyForReview => (RequirementReadiness.ReadyForReview, RequirementReadiness.ManagerVerified, "Manager verifies", "verify"),
+            RequirementReadiness.ManagerVerified => (RequirementReadiness.ManagerVerified, RequirementReadiness.AssessorAccepted, "Record assessor outcome", "verify"),
+            _ => (RequirementReadiness.AssessorAccepted, RequirementReadiness.AssessorAccepted, "", ""),
         };
         // An empty label marks the terminal state, which has no forward step, so no button is
         // shown.
@@ -789,25 +789,25 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
     private static RequirementReadiness NextTarget(RequirementReadiness cur) => cur switch
     {
         RequirementReadiness.NotStarted => RequirementReadiness.InProgress,
-        RequirementReadiness.InProgress => RequirementReadiness.ReadyForManagerReview,
-        RequirementReadiness.ReadyForManagerReview => RequirementReadiness.Verified,
-        RequirementReadiness.Verified => RequirementReadiness.AssessorOutcomeRecorded,
-        _ => RequirementReadiness.AssessorOutcomeRecorded,
+        RequirementReadiness.InProgress => RequirementReadiness.ReadyForReview,
+        RequirementReadiness.ReadyForReview => RequirementReadiness.ManagerVerified,
+        RequirementReadiness.ManagerVerified => RequirementReadiness.AssessorAccepted,
+        _ => RequirementReadiness.AssessorAccepted,
     };
 
     // A plain-English basis for the readiness action, shown on hover.
     private static string TransitionTip(RequirementReadiness target) => target switch
     {
         RequirementReadiness.InProgress => "Work has started on gathering the evidence.",
-        RequirementReadiness.ReadyForManagerReview => "The evidence is assembled and this hands it to the manager.",
-        RequirementReadiness.Verified => "The manager has checked the evidence against the requirement.",
-        RequirementReadiness.AssessorOutcomeRecorded => "An external outcome (report or letter) has arrived.",
+        RequirementReadiness.ReadyForReview => "The evidence is assembled and this hands it to the manager.",
+        RequirementReadiness.ManagerVerified => "The manager has checked the evidence against the requirement.",
+        RequirementReadiness.AssessorAccepted => "An external outcome (report or letter) has arrived.",
         _ => "",
     };
 
     // Plain-English clue for a role on the button that *advances* readiness.
     private static string ReadinessRoleHint(RequirementReadiness target) =>
-        target is RequirementReadiness.Verified or RequirementReadiness.AssessorOutcomeRecorded
+        target is RequirementReadiness.ManagerVerified or RequirementReadiness.AssessorAccepted
             ? "owner, admin or manager"
             : "owner, admin, manager or contributor";
 
@@ -816,7 +816,7 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
         var session = App.Session;
         if (session is null || session.ReadOnly) return;
         var note = "";
-        if (target == RequirementReadiness.AssessorOutcomeRecorded)
+        if (target == RequirementReadiness.AssessorAccepted)
         {
             // Recording an assessor outcome needs a non-blank reference; a cancelled or empty
             // prompt stops the change without writing anything.
@@ -1105,10 +1105,10 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
         var actions = new WrapPanel();
         actions.Children.Add(PrimaryBtn("Attach and link a document", async (_, _) => await AttachAndLinkAsync(d)));
         actions.Children.Add(new Button { Content = "Link existing evidence", Height = 32 }.With(b => b.Click += async (_, _) => await LinkExistingAsync(d)));
-        actions.Children.Add(new Button { Content = "Submit selected for review", Height = 32 }.With(b => b.Click += (_, _) => ReviewEvidenceSelected(EvidenceReviewState.ProviderSubmitted)));
+        actions.Children.Add(new Button { Content = "Submit selected for review", Height = 32 }.With(b => b.Click += (_, _) => ReviewEvidenceSelected(EvidenceReviewState.ReadyForReview)));
         actions.Children.Add(new Button { Content = "Manager verifies selected", Height = 32 }.With(b =>
         { b.Classes.Add("verify"); b.Click += (_, _) => ReviewEvidenceSelected(EvidenceReviewState.ManagerVerified); }));
-        actions.Children.Add(new Button { Content = "Needs rework", Height = 32 }.With(b => { b.Classes.Add("caution"); b.Click += (_, _) => ReviewEvidenceSelected(EvidenceReviewState.ReworkRequired); }));
+        actions.Children.Add(new Button { Content = "Needs rework", Height = 32 }.With(b => { b.Classes.Add("caution"); b.Click += (_, _) => ReviewEvidenceSelected(EvidenceReviewState.NeedsRework); }));
         _evidenceGrid = grid;
         Ui.WrapGaps(actions);
         root.Children.Add(actions);
@@ -1324,9 +1324,9 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
     {
         RequirementReadiness.NotStarted => "Not started",
         RequirementReadiness.InProgress => "In progress",
-        RequirementReadiness.ReadyForManagerReview => "Ready for review",
-        RequirementReadiness.Verified => "Manager verified",
-        RequirementReadiness.AssessorOutcomeRecorded => "Assessor outcome recorded",
+        RequirementReadiness.ReadyForReview => "Ready for review",
+        RequirementReadiness.ManagerVerified => "Manager verified",
+        RequirementReadiness.AssessorAccepted => "Assessor outcome recorded",
         _ => r.ToString(),
     };
 

@@ -279,7 +279,7 @@ public class SettingsView : UserControl
         var f = (ServiceScopeFlag)(int)ph.ServiceScopeFlags;
         _complex.IsChecked = f.HasFlag(ServiceScopeFlag.ComplexCompounding);
         _sterile.IsChecked = f.HasFlag(ServiceScopeFlag.SterileCompounding);
-        _prescribing.IsChecked = f.HasFlag(ServiceScopeFlag.PharmacistPrescribing);
+        _prescribing.IsChecked = f.HasFlag(ServiceScopeFlag.Prescribing);
         _indirect.IsChecked = f.HasFlag(ServiceScopeFlag.IndirectSupply);
         // Dates are only pushed into the pickers when present, so a missing date leaves the picker
         // blank, matching the rule that unknown dates stay unknown.
@@ -346,7 +346,7 @@ public class SettingsView : UserControl
         long flags = 0;
         if (_complex.IsChecked == true) flags |= (long)ServiceScopeFlag.ComplexCompounding;
         if (_sterile.IsChecked == true) flags |= (long)ServiceScopeFlag.SterileCompounding;
-        if (_prescribing.IsChecked == true) flags |= (long)ServiceScopeFlag.PharmacistPrescribing;
+        if (_prescribing.IsChecked == true) flags |= (long)ServiceScopeFlag.Prescribing;
         if (_indirect.IsChecked == true) flags |= (long)ServiceScopeFlag.IndirectSupply;
         ph.ServiceScopeFlags = flags;
         // An empty date picker is saved as null, never as a default date; the deadline list then
