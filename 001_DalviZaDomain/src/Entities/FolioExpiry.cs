@@ -7,7 +7,11 @@ namespace DalviZa.Domain.Entities;
 public enum FolioBatchState
 {
     Scanning, AwaitingStart, Running, Cancelling,
-    NeedsReview, Completed, Cancelled, Failed
+    NeedsReview, Completed, Cancelled, Failed,
+    /// Paused by the user; Resume carries on from the items not yet processed.
+    Stopped,
+    /// Published with some items left out (unapproved or failed).
+    PartiallyPublished
 }
 
 public enum FolioItemState

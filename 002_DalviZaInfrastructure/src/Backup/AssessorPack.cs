@@ -76,15 +76,15 @@ public class AssessorPackService
                 // The checklist PDF.
                 var model = new PdfComposer.ChecklistModel(
                     PharmacyName: _workspace.EnsurePharmacy().Name,
-                    RequirementRef: detail.Requirement.Ref, Title: detail.Requirement.Title,
-                    Plain: detail.Requirement.PlainSummary, Wording: detail.Requirement.WordingExcerpt,
+                    RequirementRef: detail.Requirement.Ref, RequirementTitle: detail.Requirement.Title,
+                    RequirementSummary: detail.Requirement.PlainSummary, WordingExcerpt: detail.Requirement.WordingExcerpt,
                     SourceDoc: detail.Requirement.SourceDocFile, SourceVersion: detail.Requirement.SourceVersion,
-                    Anchor: AnchorNote(detail), Readiness: detail.State.Readiness, Applicability: detail.State.Applicability,
-                    Owner: detail.OwnerName, NextAction: detail.State.NextAction,
+                    AnchorNote: AnchorNote(detail), Readiness: detail.State.Readiness, Applicability: detail.State.Applicability,
+                    OwnerName: detail.OwnerName, NextAction: detail.State.NextAction,
                     Evidence: detail.Links.Select(l => new PdfComposer.EvidenceRow("", l.EvidenceTitle, l.Kind.ToString(), l.FileName,
                         l.EffectiveFrom?.ToString("dd MMM yyyy") ?? "", l.ReviewState.ToString())).ToList(),
                     Tasks: detail.Tasks.Select(t => new PdfComposer.TasksRow(t.Title, "", t.DueDate?.ToString("dd MMM yyyy") ?? "", t.State.ToString())).ToList(),
-                    Review: "completed", GeneratedUtc: DateTime.UtcNow);
+                    Variant: "completed", PrintedAtUtc: DateTime.UtcNow);
                 // SafeName strips invalid file-name characters and caps the name at 60, so two
                 // refs that differ only in stripped characters would write the same PDF path.
                 var pdfPath = Path.Combine(staging, "checklists", $"{rRow.Ref.SafeName(60)}.pdf");
@@ -95,7 +95,7 @@ public class AssessorPackService
                 entries.Add(new { path = Path.GetRelativePath(staging, pdfPath).Replace('\\', '/'), sha256 = Hash(pdfPath), size = new FileInfo(pdfPath).Length });
 
                 // The evidence (managed files), only where reviewer has verified the link.
-                foreach (var link in detail.Links.Where(l => l.ReviewState == EvidenceReviewState.ManagerVerified && l.State != LinkState.Unlinked))
+                foreach (var link in detail.Links.Where(l => l.ReviewState == EvidenceReviewState.ManagerVerified && l.State == LinkState.Active))
                 {
                     // Evidence is loaded untracked because the export only reads it.
                     var item = _db.EvidenceItems.AsNoTracking().FirstOrDefault(x => x.Id == link.EvidenceItemId);

@@ -171,3 +171,16 @@ public sealed class FolioDecisionStage2
     private static string Truncate(string? s, int max) =>
         string.IsNullOrEmpty(s) ? "" : (s.Length <= max ? s : s[..max].TrimEnd());
 }
+
+/// <summary>The document a stage-2 decision is about: its title and an excerpt of its text.</summary>
+public sealed record DocumentExcerpt<TTitle, TText>(TTitle Title, TText Text);
+
+/// <summary>What the stage-2 server is asked to decide, about which document, in which context.</summary>
+public sealed record DecisionPrompt<TDocument, TTask, TContext>(TDocument Document, TTask Task, TContext Context);
+
+/// <summary>The body POSTed to /v1/systemone: the model, the prompt and the questions to answer,
+/// keyed by the claim name that the reply's "answers" carries.</summary>
+public sealed record StructuredRequest<TModel, TPrompt, TQuestions>(TModel Model, TPrompt Prompt, TQuestions Questions);
+
+/// <summary>One question answered by choosing one of the offered options (keyed by label).</summary>
+public sealed record ChoiceQuestion<TKind, TInstruction, TOptions>(TKind Kind, TInstruction Instruction, TOptions Options);

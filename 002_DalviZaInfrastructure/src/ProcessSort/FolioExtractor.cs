@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Xml.Linq;
-using DalviZa.Domain.ProcessSort;
 using UglyToad.PdfPig;
 using Path = System.IO.Path;
 

@@ -11,7 +11,7 @@ public abstract class FolioOcrEngine
     public abstract string UnavailableReason { get; }
 
     /// <summary>OCR one rendered page (<paramref name="page"/>) or the whole document (null).</summary>
-    public abstract FolioOcr.OcrResult Ocr(string fullPath, int? page, int dpi, CancellationToken ct = default);
+    public abstract FolioOcr.OcrResult Ocr(string fullPath, int? page = null, int dpi = 300, CancellationToken ct = default);
 
     /// <summary>A non-ok result carrying <see cref="UnavailableReason"/>.</summary>
     public FolioOcr.OcrResult Unavailable => new(false, UnavailableReason, "", 0, new());

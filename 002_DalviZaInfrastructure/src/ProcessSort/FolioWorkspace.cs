@@ -296,7 +296,7 @@ public sealed class FolioWorkspace
         // which states count as needing review.
         var review = batch.Items.Count(i => (i.State >= FolioItemState.MultipleCandidates && i.State <= FolioItemState.Unreadable) ||
             i.State == FolioItemState.ExtractError);
-        // With nothing left to review, the batch is marked Published even though no copies have
+        // With nothing left to review, the batch is marked Completed even though no copies have
         // been written to the output folder yet.
         batch.State = review > 0 ? FolioBatchState.NeedsReview : FolioBatchState.Completed;
         batch.FinishedAtUtc = DateTime.UtcNow;
