@@ -93,7 +93,7 @@ public class CupsPrintService(FenvarexDbContext db, AuditService audit)
             {
                 var jobRef = ExtractRequestId(stdout);
                 // When no request id is found, lp's raw output is shown instead.
-                return new(true, jobRef is null ? stdout.Trim() : "Spooler accepted job " + jobRef + ". Confirm the pages came out of the device.");
+                return new(true, jobRef is null ? stdout.Trim() : "Spooler accepted job " + jobRef + ". Confirm the pages came out of the device.", jobRef);
             }
             return new(false, $"The print system rejected the job (lp exit {p.ExitCode}). {stderr.Trim()} No automatic retry — resolve the printer issue and print again.");
         }
@@ -104,7 +104,7 @@ public class CupsPrintService(FenvarexDbContext db, AuditService audit)
         }
     }
 
-    public record PrintOutcome(bool Ok, string detail);
+    public record PrintOutcome(bool Ok, string detail, string? SpoolJobId = null);
 
     /// <summary>Responsibility-boundary row for a print job.</summary>
     public async Task<PrintJob> RecordJob(PrintJob job)

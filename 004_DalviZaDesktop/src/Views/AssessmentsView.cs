@@ -118,7 +118,7 @@ public class AssessmentsView : UserControl
                 LoadEvents();
             })));
 
-        sp.Children.Add(Ui.Section("Assessment events timeline & findings", body, padding: 16));
+        sp.Children.Add(Ui.Section("Assessment events timeline & findings", body, vPad: 16));
 
         // assessor pack export
         var pack = new StackPanel { Spacing = 10 };
@@ -144,7 +144,7 @@ public class AssessmentsView : UserControl
                 // earlier with the error text.
                 Helpers.OpenWithSystemViewer(dir);
             }));
-        sp.Children.Add(Ui.Section("Assessor pack export", pack, padding: 16));
+        sp.Children.Add(Ui.Section("Assessor pack export", pack, vPad: 16));
     }
 
     public record EvRow(Guid Id, string Kind, string Date, string State, string Outcome, string Note);

@@ -173,7 +173,7 @@ public class DocumentsView : UserControl
         body.Children.Add(Ui.Small("The verified source corpus is read-only and lives in Library, with checksums and provenance."));
         body.Children.Add(Btn("Open Library", "Browse the verified source documents in Library",
             (_, _) => _shell.Navigate(ShellPage.Library), "verify"));
-        return Ui.TextDisclosure("Source documents", body, defaultExpanded: false);
+        return Ui.TextDisclosure("Source documents", body, startOpen: false);
     }
 
     private void Load()
@@ -635,7 +635,7 @@ public class DocumentsView : UserControl
 
     private static TableHost Host(Control table, string icon, string title, string hint, string hue = "Brush.Stone")
     {
-        var empty = Ui.EmptyState(icon, title, hint, hue: hue);
+        var empty = Ui.EmptyState(icon, title, hint, hueBrush: hue);
         // The empty state starts hidden until the first Refresh supplies a row count.
         empty.IsVisible = false;
         var p = new Panel { MinHeight = 380 };

@@ -12,7 +12,7 @@ using System.Linq.Expressions;
 using DalviZa.Desktop.ViewModels;
 using DalviZa.Infrastructure;
 using DalviZa.Infrastructure.Services;
-using DalviZa.Infrastructure.Seeding;
+using DalviZa.Infrastructure.Seed;
 
 namespace DalviZa.Desktop.Views;
 

@@ -109,7 +109,7 @@ public class LibraryView : UserControl, IPageSearchFocus
         _searchBox.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) RunSearch(); };
         row.Children.Add(_searchBox);
         row.Children.Add(
-            Ui.PrimaryBtn("Search", width: 110, tip: "Run the corpus search")
+            Ui.PrimaryBtn("Search", minWidth: 110, axHelpText: "Run the corpus search")
                 .With(b =>
                 {
                     b.Height = 32;
@@ -375,7 +375,7 @@ public class LibraryView : UserControl, IPageSearchFocus
         catch (JsonException) { _issueDetail.Children.Add(new TextBlock { Classes = { "small" }, Text = "(source list unreadable; see coverage ledger)" }); }
 
         var meta = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        meta.Children.Add(Ui.Chip(issue.Status, IssueTone(issue.Status), dot: false));
+        meta.Children.Add(Ui.Chip(issue.Status, IssueTone(issue.Status)));
         meta.Children.Add(new TextBlock { Classes = { "small" }, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Text = "Retrieved " + issue.RetrievedDate + " · pack " + issue.PackVersion });
         _issueDetail.Children.Add(meta);
         // The resolution note is shown only for the exact status "resolved".

@@ -112,7 +112,7 @@ public class PeopleView : UserControl
         _staff.SelectionChanged += (_, _) => staffStrip.IsVisible = _staff.SelectedItem != null;
         var addBtn = Btn("Add staff member…", "Add a staff member to the register (app users are managed elsewhere)",
             async (_, _) => await AddStaffAsync());
-        page.Children.Add(Ui.Section("Staff & S2/S3 training", Ui.Col(8, _staffHost.Panel, staffStrip), addBtn, margin: 16));
+        page.Children.Add(Ui.Section("Staff & S2/S3 training", Ui.Col(8, _staffHost.Panel, staffStrip), addBtn, vPad: 16));
 
         _acks.Columns.Add(new DataGridTextColumn { Header = "Staff", Binding = new Avalonia.Data.Binding("Staff"), Width = new DataGridLength(200) });
         _acks.Columns.Add(new DataGridTextColumn { Header = "Policy", Binding = new Avalonia.Data.Binding("Policy"), Width = new DataGridLength(340) });
@@ -122,7 +122,7 @@ public class PeopleView : UserControl
         _acksHost = Host(_acks, "No acknowledgements recorded. Record acknowledgement… ties each policy version to a person.");
         var ackBtn = Btn("Record acknowledgement…", "Record a version-tied policy acknowledgement for the selected staff member",
             async (_, _) => await AckAsync());
-        page.Children.Add(Ui.Section("Policy acknowledgements", Ui.Col(8, _acksHost.Panel), ackBtn, margin: 16));
+        page.Children.Add(Ui.Section("Policy acknowledgements", Ui.Col(8, _acksHost.Panel), ackBtn, vPad: 16));
         page.Children.Add(_resultBar);
 
         return new ScrollViewer { Content = page };
@@ -239,7 +239,7 @@ public class PeopleView : UserControl
     /// </summary>
     private static TableHost Host(Control table, double minHeight, string icon, string title, string hint, string hue = "Brush.Stone")
     {
-        var empty = Ui.EmptyState(icon, title, hint, hue: hue);
+        var empty = Ui.EmptyState(icon, title, hint, hueBrush: hue);
         empty.IsVisible = false;
         var panel = new Avalonia.Controls.Panel { MinHeight = minHeight };
         panel.Children.Add(table);

@@ -391,7 +391,7 @@ public class PrintCentreView : UserControl
         // avoid a second paper copy.
         var newState = outcome.Ok ? PrintJobState.SentToPrinter : PrintJobState.Failed;
         // This blocks the UI thread until the state update completes.
-        App.Printer.UpdateJobState(_lastRenderedJob, newState, outcome.detail).GetAwaiter().GetResult();
+        App.Printer.UpdateJobState(_lastRenderedJob, newState, outcome.detail, outcome.SpoolJobId).GetAwaiter().GetResult();
         _resultBar.Show(outcome.Ok, outcome.detail);
         LoadJobs();
     }
@@ -411,7 +411,7 @@ public class PrintCentreView : UserControl
         // happens but nothing is recorded.
         var existing = App.Db.PrintJobs.FirstOrDefault(j => j.Id == row.Id);
         // The "(re-print)" suffix sets this detail apart from the first submission's detail.
-        if (existing is not null) App.Printer.UpdateJobState(row.Id, outcome.Ok ? PrintJobState.SentToPrinter : PrintJobState.Failed, outcome.detail + " (re-print)").GetAwaiter().GetResult();
+        if (existing is not null) App.Printer.UpdateJobState(row.Id, outcome.Ok ? PrintJobState.SentToPrinter : PrintJobState.Failed, outcome.detail + " (re-print)", outcome.SpoolJobId).GetAwaiter().GetResult();
         _resultBar.Show(outcome.Ok, outcome.detail);
         LoadJobs();
     }

@@ -90,18 +90,18 @@ public class ProcessSortDialog : Window
             App.Folio.SetHeavyOcr(_engineChoice.SelectedIndex == 1 && _heavyCli is not null, _heavyCli);
         Ui.Ax(_engineChoice, "OCR engine", "Heavy tier needs the local server running: scripts/serve-mineru.sh. Everything stays on this Mac either way.");
 
-        var approveSelectedBtn = Ui.PrimaryBtn("Approve selected…", tooltip: "Correct or accept destinations for the selected file");
+        var approveSelectedBtn = Ui.PrimaryBtn("Approve selected…", axHelpText: "Correct or accept destinations for the selected file");
         // This replaces the instance assigned in the field initializer, so the button shown and
         // the button relabelled by ReloadHistory are the same one.
-        _bulkApprove = Ui.PrimaryBtn("Approve proposed…", tooltip: "Attach every clear proposal to its requirement; a human pressed the button once for the batch");
+        _bulkApprove = Ui.PrimaryBtn("Approve proposed…", axHelpText: "Attach every clear proposal to its requirement; a human pressed the button once for the batch");
         var actions = Ui.Row(8,
-            Ui.PrimaryBtn("Scan folder", tooltip: "Count supported files and show what will happen"),
-            Ui.PrimaryBtn("Process and Sort", tooltip: "Extract, classify and prepare destinations"),
-            Ui.PrimaryBtn("Cancel run", tooltip: "Stop after the current file; processed files keep their state"),
+            Ui.PrimaryBtn("Scan folder", axHelpText: "Count supported files and show what will happen"),
+            Ui.PrimaryBtn("Process and Sort", axHelpText: "Extract, classify and prepare destinations"),
+            Ui.PrimaryBtn("Cancel run", axHelpText: "Stop after the current file; processed files keep their state"),
             approveSelectedBtn,
             _bulkApprove,
-            Ui.PrimaryBtn("Publish folio", tooltip: "Write the sorted tree with checksum-verified copies and manifest"),
-            Ui.PrimaryBtn("Open output", tooltip: "Reveal the built folio in Finder"));
+            Ui.PrimaryBtn("Publish folio", axHelpText: "Write the sorted tree with checksum-verified copies and manifest"),
+            Ui.PrimaryBtn("Open output", axHelpText: "Reveal the built folio in Finder"));
         // The order of the buttons passed to Ui.Row fixes these indexes; buttons[0], [1], [2], [5]
         // and [6] are the scan, process, cancel, publish and open buttons, so reordering that list
         // rewires the clicks.
@@ -116,7 +116,7 @@ public class ProcessSortDialog : Window
         panel.Children.Add(actions);
 
         // Continuity after the run: jump straight to the attachments.
-        var toRequirements = Ui.PrimaryBtn("Open Requirements →", tooltip: "See the attachments on their requirements");
+        var toRequirements = Ui.PrimaryBtn("Open Requirements →", axHelpText: "See the attachments on their requirements");
         toRequirements.Click += (_, _) =>
         {
             Close();
@@ -191,14 +191,14 @@ public class ProcessSortDialog : Window
         _working = false;
         BusyOff();
         await ReloadHistory();
-        if (result.approved == 0 && result.failed == 0) Say("No clear proposals here yet; process the batch first, or approve the remaining files one at a time.");
-        else if (result.approved == 0) Say("Nothing approved: " + result.errors);
+        if (result.Approved == 0 && result.Failed == 0) Say("No clear proposals here yet; process the batch first, or approve the remaining files one at a time.");
+        else if (result.Approved == 0) Say("Nothing approved: " + result.FirstFailure);
         else
         {
             // Counts rows from the reloaded list, so it reflects states after approval; the names
             // are compared as strings produced by State.ToString().
             var remaining = _rows.Count(r => r.State is "Proposed" or "NeedsOcr" or "MultipleCandidates" or "SensitiveHold" or "Unreadable" or "Processing" or "Pending" or "Abstained" or "Duplicate");
-            Say($"Approved {result.approved}; imported and attached to their proposed requirements (evidence kinds guessed from file names; correct any in the evidence detail)." + (result.failed > 0 ? " Failures: " + result.errors + " " : "") + (remaining > 0 ? $" {remaining} still need your review (multiple, sensitive, unclear)." : "") + " Press Open Requirements → to see the attachments on each requirement.");
+            Say($"Approved {result.Approved}; imported and attached to their proposed requirements (evidence kinds guessed from file names; correct any in the evidence detail)." + (result.Failed > 0 ? " Failures: " + result.FirstFailure + " " : "") + (remaining > 0 ? $" {remaining} still need your review (multiple, sensitive, unclear)." : "") + " Press Open Requirements → to see the attachments on each requirement.");
         }
     }
 
@@ -371,8 +371,8 @@ public class ProcessSortDialog : Window
             var needsChoice = batch.Items.Count(i => i.State == DalviZa.Domain.Entities.FolioItemState.MultipleCandidates);
             var sensitive = batch.Items.Count(i => i.State == DalviZa.Domain.Entities.FolioItemState.SensitiveHold);
             var needsOcr = batch.Items.Count(i => i.State == DalviZa.Domain.Entities.FolioItemState.NeedsOcr);
-            // Both verified and unverified attachments count as attached in the summary.
-            var attached = batch.Items.Count(i => i.State is DalviZa.Domain.Entities.FolioItemState.Attached or DalviZa.Domain.Entities.FolioItemState.AttachedUnverified);
+            // Both approved and published items count as attached in the summary.
+            var attached = batch.Items.Count(i => i.State is DalviZa.Domain.Entities.FolioItemState.Approved or DalviZa.Domain.Entities.FolioItemState.Published);
             _summary.Text = $"Batch {batch.State}: {attached}/{batch.Items.Count} attached so far. Queue: {proposed} clear proposals · {needsChoice} multiple choice · {sensitive} sensitive · {needsOcr} awaiting OCR. Skipped at scan: {batch.SkippedCount}." + (proposed > 0 ? " Approve the clear proposals to attach them, then review the rest one by one." : "");
             // The bulk button label shows how many clear proposals it will act on, e.g. "Approve
             // 12 proposed…".

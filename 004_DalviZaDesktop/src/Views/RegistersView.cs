@@ -452,11 +452,11 @@ public class RegistersView : UserControl
         var pot = App.Workspace.PotencyCoverage();
         // An empty drug or form list shows "—" instead of a blank cell. Example: drugs ["A","B"]
         // show "A, B".
-        _potency.ItemsSource = pot.Rows.Select(p => new PotRow(p.Name,
+        _potency.ItemsSource = pot.People.Select(p => new PotRow(p.Name,
             string.Join(", ", p.Drugs) is { Length: > 0 } dt ? dt : "—",
             string.Join(", ", p.Forms) is { Length: > 0 } fm ? fm : "—",
-            p.Status)).ToList();
-        _potencyNote.Text = pot.WindowNote;
+            p.Coverage)).ToList();
+        _potencyNote.Text = pot.Reading;
         // Counts are taken from ItemsSource after it is assigned above. A null source counts as
         // zero and shows the empty hint.
         _defsHost.Refresh((_defs.ItemsSource as System.Collections.IEnumerable)?.Cast<object>().Count() ?? 0);

@@ -103,11 +103,11 @@ public class SettingsView : UserControl
         var profile = new StackPanel { Spacing = 10 };
         profile.Children.Add(Ui.GroupedRows(new (Control, Control)[]
         {
-            (Ui.OptionalLabel("Pharmacy name"), _name),
-            (Ui.OptionalLabel("Jurisdiction and time zone"), _jur),
-            (Ui.OptionalLabel("Cycle start", editable: true), _cycleStart),
-            (Ui.OptionalLabel("Accreditation expiry", editable: true), _expiry),
-            (Ui.OptionalLabel("Onsite assessment date", editable: true), _onsite)
+            (Ui.OptionalLabel("Pharmacy name", false), _name),
+            (Ui.OptionalLabel("Jurisdiction and time zone", false), _jur),
+            (Ui.OptionalLabel("Cycle start", optional: true), _cycleStart),
+            (Ui.OptionalLabel("Accreditation expiry", optional: true), _expiry),
+            (Ui.OptionalLabel("Onsite assessment date", optional: true), _onsite)
         }, "Leave dates blank if unknown; the manager will not invent a deadline; it lists obligations that do not depend on the missing date."));
         profile.Children.Add(SwitchRows());
         profile.Children.Add(Ui.BtnRow(SaveProfileButton()));

@@ -13,7 +13,7 @@ using System.Linq.Expressions;
 using DalviZa.Desktop.ViewModels;
 using DalviZa.Infrastructure;
 using DalviZa.Infrastructure.Services;
-using DalviZa.Infrastructure.Seeding;
+using DalviZa.Infrastructure.Seed;
 
 namespace DalviZa.Desktop.Views;
 

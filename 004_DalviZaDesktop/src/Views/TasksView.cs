@@ -70,7 +70,7 @@ public class TasksView : UserControl, IPageSearchFocus
 
         var scroll = new ScrollViewer { Content = _grid, MaxHeight = 560, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
 
-        _emptyState = Ui.EmptyState("list-checks", "No open tasks in this view", "Try All open, or create a task with the + New task button.", accent: "Brush.Clay");
+        _emptyState = Ui.EmptyState("list-checks", "No open tasks in this view", "Try All open, or create a task with the + New task button.", hueBrush: "Brush.Clay");
         _emptyState.IsVisible = false;
 
         var gridHolder = new Panel();
