@@ -177,9 +177,9 @@ public partial class App : Avalonia.Application
                 ApplyAppearance(Program.RenderTheme ?? "light");
                 FontsDiagnostic.Run();
                 base.OnFrameworkInitializationCompleted();
-                // The fonts diagnostic shuts down with exit code 0 at once; layout assertion and
-                // offscreen render manage their own exit.
-                dt.Shutdown(0);
+                // The fonts diagnostic shuts down with exit code 0 as soon as the main loop runs; layout
+                // assertion and offscreen render manage their own exit.
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => dt.Shutdown(0));
                 return;
             }
             if (Program.AssertTodayLayout)
@@ -427,7 +427,7 @@ public partial class App : Avalonia.Application
                 var scale = window.RenderScaling;
                 using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(
                     new Avalonia.PixelSize((int)(host.Bounds.Width * scale), (int)(host.Bounds.Height * scale)),
-                    new Avalonia.Vector(scale, scale));
+                    new Avalonia.Vector(96 * scale, 96 * scale));
                 bmp.Render(root);
                 using var fs = File.Create(path);
                 bmp.Save(fs);
