@@ -171,6 +171,7 @@ public class RegistersView : UserControl
         var actions = Strip(
             Ui.Btn("Pause").With(b => b.Click += (_, _) => ToggleDef(false)),
             Ui.Btn("Resume").With(b => b.Click += (_, _) => ToggleDef(true)));
+        _defs.SelectionChanged += (_, _) => actions.IsVisible = _defs.SelectedItem is not null;
         return Ui.Section("Recurring schedules",
             Ui.Col(10, _defsHost.Panel, actions),
             HeaderTrailing("schedules",

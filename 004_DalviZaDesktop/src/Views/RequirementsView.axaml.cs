@@ -1240,8 +1240,12 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
                 // Notes are written straight to the database context and audited here instead of
                 // through the workspace, and the read-only session check does not run on this
                 // path.
-                _detail.State.Notes = _notesBox.Text ?? "";
-                _detail.State.UpdatedAtUtc = DateTime.UtcNow;
+                // The detail's state is loaded untracked (or made in memory when none is stored), so
+                // the stored row is looked up, or the new one added, before the change is saved.
+                var state = App.Db.RequirementStates.FirstOrDefault(s => s.Id == _detail.State.Id);
+                if (state is null) App.Db.RequirementStates.Add(state = _detail.State);
+                state.Notes = _detail.State.Notes = _notesBox.Text ?? "";
+                state.UpdatedAtUtc = DateTime.UtcNow;
                 App.Db.SaveChanges();
                 // When there is no session the audit entry records the actor as "unknown" with no
                 // user id.
