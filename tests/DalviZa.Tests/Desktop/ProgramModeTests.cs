@@ -8,7 +8,9 @@ namespace DalviZa.Tests.Desktop;
 /// README says for a machine without a display), each on a new empty data folder.</summary>
 public class ProgramModeTests
 {
-    private static (int Exit, string Output, string DataDir) Run(params string[] args)
+    private static (int Exit, string Output, string DataDir) Run(params string[] args) => Run(false, args);
+
+    private static (int Exit, string Output, string DataDir) Run(bool demo, params string[] args)
     {
         var data = Directory.CreateTempSubdirectory("folio-data-").FullName;
         var psi = new ProcessStartInfo("xvfb-run", ["-a", "dotnet", Path.Combine(AppContext.BaseDirectory, "DalviZa.Desktop.dll"), .. args])
@@ -16,6 +18,7 @@ public class ProgramModeTests
             RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = data,
         };
         psi.Environment["FENVAREX_DATA_DIR"] = data;
+        if (demo) psi.Environment["FENVAREX_DEMO"] = "1";
         using var p = Process.Start(psi)!;
         var stdout = p.StandardOutput.ReadToEndAsync();
         var stderr = p.StandardError.ReadToEndAsync();
@@ -55,5 +58,14 @@ public class ProgramModeTests
         var fonts = Run("--fonts");
         Assert.Equal(0, fonts.Exit);
         Assert.Contains("Font.Ui", fonts.Output);
+    }
+
+    [Fact]
+    public void Demo_mode_starts_on_the_separate_demo_database()
+    {
+        var (exit, output, data) = Run(true, "--render-offscreen", "demo.png");
+        Assert.True(exit == 0, output);
+        Assert.True(File.Exists(Path.Combine(data, "fenvarex-demo.db")));
+        Assert.False(File.Exists(Path.Combine(data, "fenvarex.db")));
     }
 }
