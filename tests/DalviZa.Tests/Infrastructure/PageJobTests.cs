@@ -9,17 +9,11 @@ namespace DalviZa.Tests.Infrastructure;
 /// pages, through the workspace calls those pages make, over the shipped seed.</summary>
 public class PageJobTests
 {
-    private static (Workbench W, UserSession Owner) Seeded()
-    {
-        var w = new Workbench();
-        new SeedImporter(w.Db, w.Store, w.Audit, SeedPackTests.RepoRoot()).ImportAll();
-        return (w, w.Owner());
-    }
 
     [Fact]
     public void Requirements_applicability_owner_next_action_and_issue_acknowledgement()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _ = w;
         var staff = w.AddUser(owner, "cora", UserRole.Contributor);
         var reader = w.AddUser(owner, "rita", UserRole.ReviewerReadOnly);
@@ -46,7 +40,7 @@ public class PageJobTests
     [Fact]
     public void Evidence_review_rework_link_rationale_and_supersession()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _ = w;
         var staff = w.AddUser(owner, "cora", UserRole.Contributor);
         var req = w.Db.Requirements.Single(r => r.Ref == "3.1.1");
@@ -73,7 +67,7 @@ public class PageJobTests
     [Fact]
     public void Registers_equipment_incidents_suppliers_recalls_and_potency()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _ = w;
         var staff = w.AddUser(owner, "cora", UserRole.Contributor);
         Assert.False(w.Workspace.AddEquipment(" ", "", "", "", "", owner).Ok);
@@ -106,7 +100,7 @@ public class PageJobTests
     [Fact]
     public void Schedules_of_every_cadence_pause_and_resume()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _ = w;
         var anchor = DateOnly.FromDateTime(DateTime.Today);
         foreach (var cadence in Enum.GetValues<RecurrenceCadence>())
@@ -122,7 +116,7 @@ public class PageJobTests
     [Fact]
     public void People_training_status_and_policy_acknowledgement_once_per_version()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _ = w;
         Assert.False(w.Workspace.AddStaffMember(" ", "Pharmacist", owner).Ok);
         var id = w.Workspace.AddStaffMember("Alex Pharm", "Pharmacist", owner).EntityId!.Value;
@@ -141,7 +135,7 @@ public class PageJobTests
     [Fact]
     public void Assessments_events_outcome_findings_and_journey()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _ = w;
         var ev = w.Workspace.AddAssessmentEvent("Onsite", DateOnly.FromDateTime(DateTime.Today).AddDays(30), "first visit", owner).EntityId!.Value;
         Assert.Contains("Onsite", w.Workspace.SurveillanceRound().NextEvent);
@@ -163,7 +157,7 @@ public class PageJobTests
     [Fact]
     public void Library_extracts_indexes_compares_and_refuses_images()
     {
-        var (w, _) = Seeded();
+        var (w, _) = Workbench.Seeded();
         using var _w = w;
         var index = new DocumentTextIndex(w.Db, w.Store, w.Search, Path.Combine(w.Root, "document-text"));
         var docs = w.Workspace.AllSourceDocuments();

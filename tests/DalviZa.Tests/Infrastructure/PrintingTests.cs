@@ -19,12 +19,6 @@ public class PrintingTests
         return string.Join("\n", doc.GetPages().Select(p => string.Join(" ", p.GetWords().Select(w => w.Text))));
     }
 
-    private static (Workbench W, UserSession Owner) Seeded()
-    {
-        var w = new Workbench();
-        new SeedImporter(w.Db, w.Store, w.Audit, SeedPackTests.RepoRoot()).ImportAll();
-        return (w, w.Owner());
-    }
 
     /// <summary>The checklist model as PrintCentreView builds it from a requirement's detail.</summary>
     private static PdfComposer.ChecklistModel Checklist(Workbench w, UserSession owner, string reference, string variant)
@@ -41,7 +35,7 @@ public class PrintingTests
     [Fact]
     public void Checklist_pdf_holds_the_pharmacy_requirement_wording_tables_and_page_numbers()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _ = w;
         var req = w.Db.Requirements.Single(r => r.Ref == "1.1.2.4");
         var (_, item) = w.Workspace.ImportEvidence(w.WriteFile("register.pdf", Workbench.Pdf("r")), "Incident register 2026", EvidenceKind.Register, null, null, false, "", owner);
@@ -61,7 +55,7 @@ public class PrintingTests
     [Fact]
     public void Round_pack_lists_every_surveillance_item_across_numbered_pages()
     {
-        var (w, _) = Seeded();
+        var (w, _) = Workbench.Seeded();
         using var _w = w;
         var items = w.Workspace.SurveillanceRoundPackItems();
         var pdf = new PdfComposer(Path.Combine(w.Root, "fonts")).ComposeRoundPack(new PdfComposer.RoundPackModel(
@@ -105,7 +99,7 @@ public class PrintingTests
     [Fact]
     public void Assessor_pack_zips_verified_applicable_checklists_and_evidence_with_matching_hashes()
     {
-        var (w, owner) = Seeded();
+        var (w, owner) = Workbench.Seeded();
         using var _w = w;
         var req = w.Db.Requirements.Single(r => r.Ref == "2.3.1");
         var (_, item) = w.Workspace.ImportEvidence(w.WriteFile("fridge.pdf", Workbench.Pdf("fridge log")), "Fridge log", EvidenceKind.Record, null, null, false, "", owner);

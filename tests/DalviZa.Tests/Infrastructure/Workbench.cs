@@ -38,6 +38,14 @@ public sealed class Workbench : IDisposable
 
     public SeedImporter Seeds() => new(Db, Store, Audit, RepoRoot);
 
+    /// <summary>A workbench with the repository's own seed imported and the owner signed in.</summary>
+    public static (Workbench W, UserSession Owner) Seeded()
+    {
+        var w = new Workbench();
+        new SeedImporter(w.Db, w.Store, w.Audit, SeedPackTests.RepoRoot()).ImportAll();
+        return (w, w.Owner());
+    }
+
     public void WriteSeed(string name, string json) => File.WriteAllText(Path.Combine(RepoRoot, "seed", name), json);
 
     /// <summary>The first-run owner, signed in.</summary>
