@@ -645,7 +645,7 @@ public partial class MainWindow : Window
         stack.Children.Add(Ui.InfoLine(
             "Sources pack",
             DalviZa.Infrastructure.Seed.SeedImporter.PackRoot()
-                ?? "(pack not found, set it in Settings)"));
+                ?? "(pack not found, set packRoot in app-config.json or FENVAREX_PACK_ROOT)"));
         stack.Children.Add(new TextBlock
         {
             Text = "Offline-first. No cloud upload. Audit history is append-only.",
