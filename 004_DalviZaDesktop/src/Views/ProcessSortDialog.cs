@@ -338,15 +338,8 @@ public class ProcessSortDialog : Window
     private void OpenOutput()
     {
         if (string.IsNullOrWhiteSpace(_outputDir)) { Say("Choose an output folder first."); return; }
-        try
-        {
-            // Arguments go through ArgumentList with no shell, so spaces or quotes in the folder
-            // path are passed as one argument.
-            var psi = new System.Diagnostics.ProcessStartInfo("/usr/bin/open") { UseShellExecute = false };
-            psi.ArgumentList.Add(_outputDir);
-            System.Diagnostics.Process.Start(psi);
-        }
-        catch (Exception ex) { Say("Could not open the folder: " + ex.Message); }
+        // The shared helper opens the folder on every platform and reports its own failure.
+        Helpers.RevealInFileManager(_outputDir);
     }
 
     private void Say(string message) =>
