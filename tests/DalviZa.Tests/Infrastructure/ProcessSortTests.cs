@@ -30,7 +30,8 @@ public class ProcessSortTests
                 l.Start();
                 var port = ((IPEndPoint)l.LocalEndpoint).Port;
                 l.Stop();
-                Process.Start(new ProcessStartInfo("python3", [Path.Combine(SeedPackTests.RepoRoot(), "stubs", "stage2", "laya-server.py"), "--port", port.ToString()]));
+                var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(SeedPackTests.RepoRoot(), "stubs", "stage2", "laya-server.py"), "--port", port.ToString()]))!;
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
                 Environment.SetEnvironmentVariable("FENVAREX_LAYA_URL", $"http://localhost:{port}");
                 for (var i = 0; i < 50 && !new FolioDecisionStage2(null).Available(); i++) Thread.Sleep(100);
             }
