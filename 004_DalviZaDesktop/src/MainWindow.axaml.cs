@@ -203,7 +203,8 @@ public partial class MainWindow : Window
             // content goes first so it stays visible behind the popup.
             var wrap = new Panel();
             wrap.Children.Add(_userMenuPopup);
-            if (UserChip.Content is Control inner) wrap.Children.Insert(0, inner);
+            // The content leaves the chip before it joins the panel: a control has one parent.
+            if (UserChip.Content is Control inner) { UserChip.Content = null; wrap.Children.Insert(0, inner); }
             UserChip.Content = wrap;
         }
     }

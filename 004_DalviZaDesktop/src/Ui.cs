@@ -89,7 +89,7 @@ public static class Ui
     {
         Classes = { "callout" },
         Text = t,
-        MaxWidth = maxWidth ?? double.NaN,
+        MaxWidth = maxWidth ?? double.PositiveInfinity,
     };
 
     /// <summary>@{pg_footnote}</summary>

@@ -71,6 +71,8 @@ public class AttachmentStore
         return (rel, sha, bytes.LongLength);
     }
 
+    // ConfigureAwait(false): ImportEvidence blocks on this from the UI thread, so the read must not
+    // resume on that thread's context.
     public async Task<(string RelativePath, string Sha256, long Bytes)> StoreAsync(string sourcePath) =>
-        StoreBytes(Path.GetFileName(sourcePath), await File.ReadAllBytesAsync(sourcePath));
+        StoreBytes(Path.GetFileName(sourcePath), await File.ReadAllBytesAsync(sourcePath).ConfigureAwait(false));
 }

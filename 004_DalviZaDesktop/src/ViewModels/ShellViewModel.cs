@@ -281,6 +281,8 @@ public class ShellViewModel : ViewModelBase
         OnPropertyChanged(nameof(SignedIn));
         OnPropertyChanged(nameof(SessionLabel));
         OnPropertyChanged(nameof(DataViewLabel));
+        OnPropertyChanged(nameof(Initials));
+        OnPropertyChanged(nameof(PharmacyName));
     }
 
     public void Navigate(ShellPage page)
@@ -487,7 +489,7 @@ public class ViewModelBase : INotifyPropertyChanged
         return true;
     }
 
-    protected void OnPropertyChanged([CallerMemberName] string? name = null)
+    public void OnPropertyChanged([CallerMemberName] string? name = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }

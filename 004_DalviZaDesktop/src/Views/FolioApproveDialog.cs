@@ -85,9 +85,9 @@ public class FolioApproveDialog : Window
         root.Children.Add(Ui.Row(8, ok, cancel));
 
         Content = new ScrollViewer { Content = root };
-        // Loading waits for attachment to the visual tree so the database read happens when the
-        // dialog is shown, not when it is constructed.
-        AttachedToVisualTree += (_, _) => LoadAll();
+        // Loading waits for the window to open so the database read happens when the dialog is
+        // shown, not when it is constructed.
+        Opened += (_, _) => LoadAll();
     }
 
     private void ShowExpiryDetection(FolioItem item)
@@ -109,7 +109,7 @@ public class FolioApproveDialog : Window
             // First throws when the item id is missing; the catch below then still fills the list
             // with all candidates.
             var item = App.Db.FolioItems.AsNoTracking().First(i => i.Id == _itemId);
-            var suggestions = JsonSerializer.Deserialize<List<FolioSuggestion>>(item.ProposalsJson) ?? new();
+            var suggestions = JsonSerializer.Deserialize<List<FolioSuggestion>>(item.ProposalsJson, FolioJson.Opts) ?? new();
             _all = App.Folio.CandidatesForDialog(suggestions);
             _title.Text = DefaultTitleFrom(item.SourceRelativePath);
             ShowExpiryDetection(item);

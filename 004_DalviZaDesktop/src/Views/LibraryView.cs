@@ -308,7 +308,7 @@ public class LibraryView : UserControl, IPageSearchFocus
         // Set before UpdateResultsHost so that a zero-hit search hides the first-use hint.
         _searchRan = true;
         // Results are capped at 60. A missing session is treated as not read-only.
-        _results.ItemsSource = App.Search.Query(_searchBox.Text, 60, App.Session?.ReadOnly ?? false)
+        _results.ItemsSource = App.Search.Query(_searchBox.Text ?? "", 60, App.Session?.ReadOnly ?? false)
             .Select(r => new SearchRow(r.Kind, r.Title, r.Excerpt, r.Meta, r.Id, r.RefCode)).ToList();
         UpdateResultsHost();
         // Checked after ItemsSource is replaced, so the count reflects the new query, not the

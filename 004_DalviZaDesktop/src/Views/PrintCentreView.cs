@@ -125,7 +125,7 @@ public class PrintCentreView : UserControl
             new TextBlock { Classes = { "small" }, Foreground = Ui.Br("Brush.Muted"), Text = "No print jobs yet. Render + preview records the first one.", TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center }
         } };
         _jobsHost = new TableHost(jobsGrid, jobsEmpty, new Panel { Children = { jobsGrid, jobsEmpty } });
-        stack.Children.Add(Ui.Section("Recent print jobs", Ui.Col(10, _jobsHost.Panel,
+        stack.Children.Add(Ui.Section("Recent print jobs", Ui.Col(10, _jobsHost.Panel, reprintStrip,
             Ui.Small("Print again re-submits the previously rendered PDF with the recorded settings. Failed submissions are never " +
                       "retried automatically, because paper would come out twice if the first job actually printed."))));
         return new ScrollViewer { Content = stack };
@@ -169,14 +169,15 @@ public class PrintCentreView : UserControl
     private List<JobRow> JobRows()
     {
         var jobs = App.Printer.RecentJobs(30);
-        // Takes the first Rendered entry in the list RecentJobs returns. If none of the 30 is
-        // Rendered, the previous id and path stay as they were, so Send keeps pointing at the last
-        // render this view knows of.
-        _lastRenderedJob = jobs.FirstOrDefault(j => j.State == PrintJobState.Prepared)?.Id ?? _lastRenderedJob;
-        // The job stores only a file name relative to AppData.PdfDir; the full path is rebuilt
-        // here the same way RenderAsync builds it.
-        _lastRenderedPdf = jobs.FirstOrDefault(j => j.State == PrintJobState.Prepared)?.PdfRelativePath is { } rel
-            ? Path.Combine(AppData.PdfDir, rel) : _lastRenderedPdf;
+        // Until this view has rendered or sent a job, Send points at the first Prepared entry in the
+        // list RecentJobs returns; after that it keeps the job shown in the preview.
+        if (_lastRenderedJob == Guid.Empty && jobs.FirstOrDefault(j => j.State == PrintJobState.Prepared) is { } prepared)
+        {
+            _lastRenderedJob = prepared.Id;
+            // The job stores only a file name relative to AppData.PdfDir; the full path is rebuilt
+            // here the same way RenderAsync builds it.
+            _lastRenderedPdf = Path.Combine(AppData.PdfDir, prepared.PdfRelativePath);
+        }
         return jobs.Select(j => new JobRow(j.Id, j.CreatedAtUtc.ToLocalTime().ToString("dd MMM yyyy h:mm tt"), j.Title,
             j.PrinterName, j.Copies.ToString(), j.State.ToString(), j.ResultDetail)).ToList();
     }

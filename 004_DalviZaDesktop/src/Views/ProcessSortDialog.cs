@@ -389,7 +389,7 @@ public class ProcessSortDialog : Window
             }
 
             var expiry = ExpiryDetailOf(i);
-            var proposals = System.Text.Json.JsonSerializer.Deserialize<List<DalviZa.Infrastructure.ProcessSort.FolioSuggestion>>(i.ProposalsJson) ?? new();
+            var proposals = System.Text.Json.JsonSerializer.Deserialize<List<DalviZa.Infrastructure.ProcessSort.FolioSuggestion>>(i.ProposalsJson, DalviZa.Domain.Entities.FolioJson.Opts) ?? new();
             // 'is A or B' binds to the state only, so this means: at least one proposal and the
             // state is Proposed or MultipleCandidates.
             var proposed = proposals.Count > 0 && i.State is DalviZa.Domain.Entities.FolioItemState.Proposed or DalviZa.Domain.Entities.FolioItemState.MultipleCandidates;

@@ -1136,7 +1136,8 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
             return;
         }
         var dlg = new EvidenceDialog(this);
-        if (!await dlg.ShowDialog<bool>(App.Main)) return;
+        await dlg.ShowDialog(App.Main);
+        if (!dlg.Confirmed) return;
         var (res, item) = App.Workspace.ImportEvidence(path, dlg.TitleText, dlg.Kind, dlg.EffectiveFrom, dlg.EffectiveTo, dlg.HasPatientData, dlg.PatientDataAttestation, App.Session);
         // The link is made only after the import gave back an item, so a failed import never
         // leaves a half-made link.
@@ -1148,8 +1149,9 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
 
     private async Task LinkExistingAsync(RequirementDetail d)
     {
-        var item = await new EvidencePickerDialog(this).ShowDialog<EvidenceItem>(App.Main);
-        if (item is null) return;
+        var picker = new EvidencePickerDialog(this);
+        await picker.ShowDialog(App.Main);
+        if (picker.SelectedItem is not { } item) return;
         var rationale = await Dialogs.Prompt(this, "Rationale (required)", "Why does this evidence support this requirement?", "");
         // A rationale is required, so a cancelled or blank prompt links nothing.
         if (string.IsNullOrWhiteSpace(rationale)) return;
@@ -1200,20 +1202,20 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
         root.Children.Add(grid);
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        // The dialog is not awaited and nothing reloads afterwards, so a new task shows only on
-        // the next rebuild of the detail.
-        actions.Children.Add(PrimaryBtn("Create task", (_, _) => new TaskDialog(this, d.Requirement.Id).ShowDialog(App.Main)));
+        // The dialog is awaited and the detail reloaded afterwards, so a new task shows at once.
+        actions.Children.Add(PrimaryBtn("Create task", async (_, _) => { await new TaskDialog(this, d.Requirement.Id).ShowDialog(App.Main); Reload(); }));
         actions.Children.Add(new Button { Content = "Complete selected" }.With(b =>
         {
             b.Height = 32;
-            b.Click += (_, _) =>
+            b.Click += async (_, _) =>
             {
                 if (grid.SelectedItem != null)
                 {
                     var prop = grid.SelectedItem.GetType().GetProperty("Id");
                     if (prop != null && prop.GetValue(grid.SelectedItem) is Guid id)
                     {
-                        new CompleteTaskDialog(this, id).ShowDialog(App.Main);
+                        await new CompleteTaskDialog(this, id).ShowDialog(App.Main);
+                        Reload();
                         return;
                     }
                 }

@@ -29,8 +29,11 @@ public class SettingsView : UserControl
     private readonly ListBox _deadlineBox;
     private readonly TextBlock _message;
 
+    private readonly ShellViewModel _shell;
+
     public SettingsView(ShellViewModel shell)
     {
+        _shell = shell;
         _users = new DataGrid { Height = 160, AutoGenerateColumns = false, IsReadOnly = true };
         _name = new TextBox();
         _jur = new ComboBox
@@ -51,7 +54,7 @@ public class SettingsView : UserControl
         _onsite = Ui.DateField();
         _scale = new ComboBox
         {
-            SelectedIndex = 1,
+            SelectedIndex = App.Config.TextScale switch { < 1.1 => 0, < 1.25 => 1, _ => 2 },
             MinWidth = 200,
             ItemsSource = new[] { "Normal", "Larger (115%)", "Largest (130%)" }
         };
@@ -80,11 +83,15 @@ public class SettingsView : UserControl
             // listeners, so repainted colours read the new palette.
             Helpers.FireThemeChanged(); // repaint icons/status colours on the nav against the new palette
         };
-        // Index 0 is 100%, 1 is 115% and any other index is 130%; the combo starts at index 1, but
-        // the handler is attached afterwards, so the initial selection does not itself apply a
-        // scale.
+        // Index 0 is 100%, 1 is 115% and any other index is 130%; the combo starts at the stored
+        // size, but the handler is attached afterwards, so the initial selection does not itself
+        // apply a scale. A choice is kept in App.Config as the native menu keeps it.
         _scale.SelectionChanged += (_, _) =>
-            DalviZa.Desktop.Helpers.SetTextScale(_scale.SelectedIndex switch { 0 => 1.0, 1 => 1.15, _ => 1.30 });
+        {
+            App.Config.TextScale = _scale.SelectedIndex switch { 0 => 1.0, 1 => 1.15, _ => 1.30 };
+            App.Config.Save();
+            DalviZa.Desktop.Helpers.SetTextScale(App.Config.TextScale);
+        };
     }
 
     private Control Build()
@@ -358,6 +365,8 @@ public class SettingsView : UserControl
         // profile that was actually persisted; a failed save throws before any audit entry is
         // written.
         App.Db.SaveChanges();
+        // The sidebar shows the saved name at once.
+        _shell.OnPropertyChanged(nameof(ShellViewModel.PharmacyName));
         App.Audit.Append(App.Session?.DisplayName ?? "?", App.Session?.UserId, "pharmacy.profile", "pharmacy", ph.Id.ToString(),
             $"name={ph.Name}; scopeFlags={flags}; cycleStart={ph.CycleStartDate:O}; expiry={ph.AccreditationExpiryDate:O}; onsite={ph.OnsiteAssessmentDate:O}");
         _message.Text = "Profile saved. Deadlines below refresh immediately; planning markers remain clearly labelled.";

@@ -51,9 +51,10 @@ public class TasksView : UserControl, IPageSearchFocus
         filterBorder.Child = row;
         bar.Children.Add(filterBorder);
 
-        var newBtn = Btn("+ New task", "Create a one-off task or a recurring schedule occurrence", (_, _) =>
+        var newBtn = Btn("+ New task", "Create a one-off task or a recurring schedule occurrence", async (_, _) =>
         {
-            _ = new TaskDialog(this, null).ShowDialog(App.Main);
+            await new TaskDialog(this, null).ShowDialog(App.Main);
+            Load();
         }, "ghost");
         Grid.SetColumn(newBtn, 1);
         bar.Children.Add(newBtn);

@@ -105,6 +105,32 @@ public class SeedAndEvidenceTests
         Assert.Equal(1, w.Workspace.RequirementRows(owner).Single(r => r.Id == req.Id).EvidenceCount);
     }
 
+    /// <summary>A UI thread: one thread that runs what is posted to it only when it is free.</summary>
+    private sealed class UiThreadContext : SynchronizationContext
+    {
+        public readonly System.Collections.Concurrent.BlockingCollection<Action> Queue = new();
+        public override void Post(SendOrPostCallback d, object? state) => Queue.Add(() => d(state));
+    }
+
+    [Fact]
+    public void Import_called_on_the_window_thread_does_not_wait_on_itself()
+    {
+        using var w = new Workbench();
+        var owner = w.Owner();
+        var path = w.WriteFile("scan.png", File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "photo-fridge.png")));
+        var ui = new UiThreadContext();
+        DalviZa.Application.ServiceResult? result = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(ui);
+            ui.Post(_ => { result = w.Workspace.ImportEvidence(path, "Fridge log", EvidenceKind.PhotoOrScan, null, null, false, "", owner).Result; ui.Queue.CompleteAdding(); }, null);
+            foreach (var work in ui.Queue.GetConsumingEnumerable()) work();
+        }) { IsBackground = true };
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(20)), "ImportEvidence blocked the window's thread");
+        Assert.True(result!.Ok, result.Error);
+    }
+
     [Fact]
     public void Signatures_must_match_the_extension()
     {
