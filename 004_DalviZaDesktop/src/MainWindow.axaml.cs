@@ -184,8 +184,10 @@ public partial class MainWindow : Window
         _userMenuPopup = popup;
 
         // Popup items don't auto-dismiss the menu: close it once an item is clicked.
-        foreach (var mi in new[] { header, signOut, sysItem, light, dark, appearance })
+        foreach (var mi in new[] { header, signOut, sysItem, light, dark })
             mi.Click += (_, _) => popup.IsOpen = false;
+        // Appearance opens its choices instead: outside a Menu nothing else opens a submenu.
+        appearance.Click += (_, _) => appearance.IsSubMenuOpen = true;
 
         // Rebuild after an appearance change so the checkmarks follow.
         sysItem.Click += (_, _) => BuildUserMenu();

@@ -46,7 +46,7 @@ public class PeopleView : UserControl
         }
     }
 
-    private readonly DataGrid _staff = new() { AutoGenerateColumns = false, IsReadOnly = true, RowHeight = 34 };
+    private readonly DataGrid _staff = new() { AutoGenerateColumns = false, IsReadOnly = true };
     private readonly DataGrid _acks = new() { AutoGenerateColumns = false, IsReadOnly = true, RowHeight = 34 };
     private readonly NoticeHost _resultBar = new();
 
@@ -98,11 +98,12 @@ public class PeopleView : UserControl
             "The staff register and each person's Schedule 2/3 training position.",
             "Initial training is due within six months of first supply; refresher runs on the anniversary of the last completed training (initial or refresher). Acknowledgements are recorded per policy VERSION."));
 
-        _staff.Columns.Add(new DataGridTextColumn { Header = "Name", Binding = new Avalonia.Data.Binding("Name"), Width = new DataGridLength(200) });
+        _staff.Columns.Add(new DataGridTextColumn { Header = "Name", Binding = new Avalonia.Data.Binding("Name"), Width = new DataGridLength(160) });
         _staff.Columns.Add(new DataGridTextColumn { Header = "Role", Binding = new Avalonia.Data.Binding("Role"), Width = new DataGridLength(150) });
-        _staff.Columns.Add(new DataGridTextColumn { Header = "First supply", Binding = new Avalonia.Data.Binding("FirstSupply"), Width = new DataGridLength(110) });
-        _staff.Columns.Add(new DataGridTextColumn { Header = "Initial status", Binding = new Avalonia.Data.Binding("InitialStatus"), Width = new DataGridLength(280) });
-        _staff.Columns.Add(new DataGridTextColumn { Header = "Refresher status", Binding = new Avalonia.Data.Binding("RefresherStatus"), Width = new DataGridLength(300) });
+        _staff.Columns.Add(new DataGridTextColumn { Header = "First supply", Binding = new Avalonia.Data.Binding("FirstSupply"), Width = new DataGridLength(120) });
+        // The statuses wrap, so the due dates at their ends stay in view.
+        _staff.Columns.Add(Ui.WrapCol("Initial status", "InitialStatus", 250));
+        _staff.Columns.Add(Ui.WrapCol("Refresher status", "RefresherStatus", 250));
         Ui.Ax(_staff, "Staff members", "Select a staff member to record training or acknowledgements");
         _staffHost = Host(_staff, "No staff recorded yet. Add staff member… starts the register.");
         var staffStrip = Strip(

@@ -27,10 +27,10 @@ public sealed class ScheduleDialog : RegisterDialogBase
     public Guid AssignedTo;
 
     /// <summary>
-    /// 560 is passed to RegisterDialogBase along with the title. The same value is used by every
-    /// dialog in this file.
+    /// 640 is passed to RegisterDialogBase along with the title, so the first-due date fits beside
+    /// the cadence.
     /// </summary>
-    public ScheduleDialog() : base("New recurring schedule", 560) { }
+    public ScheduleDialog() : base("New recurring schedule", 640) { }
 
     protected override Control BuildBody()
     {
@@ -108,8 +108,8 @@ public sealed class IncidentDialog : RegisterDialogBase
         var o = new StackPanel { Spacing = 12 };
         var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12 };
         row.Children.Add(Ui.FormField("DATE", _date));
-        row.Children.Add(Ui.FormField("SEVERITY (FREE TEXT)", _severity));
         o.Children.Add(row);
+        o.Children.Add(Ui.FormField("SEVERITY (FREE TEXT)", _severity));
         o.Children.Add(Ui.FormField("WHAT HAPPENED", _desc));
         o.Children.Add(Ui.FormField("IMMEDIATE ACTION TAKEN", _action));
         o.Children.Add(new TextBlock
@@ -154,7 +154,7 @@ public sealed class PotencyDialog : RegisterDialogBase
     public string Outcome = "";
     public DateOnly TestedOn = DateOnly.FromDateTime(DateTime.Today);
 
-    public PotencyDialog() : base("Record potency testing", 560) { }
+    public PotencyDialog() : base("Record potency testing", 660) { }
 
     protected override Control BuildBody()
     {
@@ -171,8 +171,8 @@ public sealed class PotencyDialog : RegisterDialogBase
         var detailRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12 };
         detailRow.Children.Add(Ui.FormField("DRUG", _drug));
         detailRow.Children.Add(Ui.FormField("DOSAGE FORM", _form));
-        detailRow.Children.Add(Ui.FormField("TESTED ON", _date));
         o.Children.Add(detailRow);
+        o.Children.Add(Ui.FormField("TESTED ON", _date));
         o.Children.Add(Ui.FormField("OUTCOME / ACTION", _outcome));
         o.Children.Add(new TextBlock
         {

@@ -32,7 +32,7 @@ public sealed class TaskDialog : Window
     {
         _requirementId = requirementId;
         Title = "Create task";
-        Width = 580;
+        Width = 720;
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
