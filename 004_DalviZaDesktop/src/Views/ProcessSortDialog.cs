@@ -353,7 +353,8 @@ public class ProcessSortDialog : Window
         // Items are included so the grid and the counts come from one query.
         var batch = await App.Db.FolioBatches.AsNoTracking().Include(b => b.Items).FirstOrDefaultAsync(b => b.Id == _batchId);
         if (batch is null) return;
-        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        // Invoke, not Post: the rows are rebuilt before this returns, so callers count new states.
+        Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
         {
             // The grid is rebuilt from the database each time, so any unsaved row edits made from
             // progress updates are replaced by stored state.
