@@ -183,18 +183,17 @@ public partial class MainWindow : Window
         };
         _userMenuPopup = popup;
 
-        // Popup items don't auto-dismiss the menu: close it once an item is clicked.
+        // Popup items don't auto-dismiss the menu: close it once an item is clicked. An item with a
+        // Command marks its click handled, so these handlers also take handled clicks.
         foreach (var mi in new[] { header, signOut, sysItem, light, dark })
-            mi.Click += (_, _) => popup.IsOpen = false;
+            mi.AddHandler(MenuItem.ClickEvent, (_, _) => popup.IsOpen = false, handledEventsToo: true);
         // Appearance opens its choices instead: outside a Menu nothing else opens a submenu.
         appearance.Click += (_, _) => appearance.IsSubMenuOpen = true;
 
-        // Rebuild after an appearance change so the checkmarks follow.
-        sysItem.Click += (_, _) => BuildUserMenu();
         // Each appearance item rebuilds the menu after its command runs, so IsChecked reflects the
-        // new setting. IsChecked is set only at build time.
-        light.Click += (_, _) => BuildUserMenu();
-        dark.Click += (_, _) => BuildUserMenu();
+        // new setting and the popup takes the new theme's brushes. IsChecked is set only at build time.
+        foreach (var mi in new[] { sysItem, light, dark })
+            mi.AddHandler(MenuItem.ClickEvent, (_, _) => BuildUserMenu(), handledEventsToo: true);
 
         // Host the popup in the chip's content panel, wrapping the content when needed.
         if (UserChip.Content is Panel panel)
@@ -215,6 +214,7 @@ public partial class MainWindow : Window
     {
         Header = header,
         Command = new RelayCommand(_ => ApplyMenuAppearance(mode)),
+        ToggleType = MenuItemToggleType.Radio,
         IsChecked = isChecked,
     };
 

@@ -751,18 +751,19 @@ public static class Ui
 
     public static IBrush Br(string key) => Helpers.Brush(key);
 
-    private static class LucideIconCache
+    internal static class LucideIconCache
     {
         private static readonly ConcurrentDictionary<string, Geometry> Cache = new();
         private static readonly Regex PathRegex = new("<path[^>]*d=\"([^\"]+)\"", RegexOptions.Compiled);
         /// <summary>
-        /// Each shape regex only matches when the attributes appear in this exact order. A circle
-        /// needs cx, then cy, then r. A rect needs width, height, x, y, and a rect without x and y
-        /// is not matched at all.
+        /// The circle and line regexes only match when the attributes appear in this exact order: a
+        /// circle needs cx, then cy, then r. A rect or an ellipse is matched whole and its
+        /// attributes read by name in any order; a rect without x and y is not drawn.
         /// </summary>
         private static readonly Regex CircleRegex = new("<circle[^>]*cx=\"([^\"]+)\"[^>]*cy=\"([^\"]+)\"[^>]*r=\"([^\"]+)\"", RegexOptions.Compiled);
         private static readonly Regex LineRegex = new("<line[^>]*x1=\"([^\"]+)\"[^>]*y1=\"([^\"]+)\"[^>]*x2=\"([^\"]+)\"[^>]*y2=\"([^\"]+)\"", RegexOptions.Compiled);
-        private static readonly Regex RectRegex = new("<rect[^>]*width=\"([^\"]+)\"[^>]*height=\"([^\"]+)\"[^>]*x=\"([^\"]+)\"[^>]*y=\"([^\"]+)\"", RegexOptions.Compiled);
+        private static readonly Regex RectOrEllipseRegex = new("<(rect|ellipse)\\b([^>]*)>", RegexOptions.Compiled);
+        private static readonly Regex AttrRegex = new("([\\w-]+)=\"([^\"]*)\"", RegexOptions.Compiled);
         private static readonly Regex PolyRegex = new("<poly(?:line|gon)[^>]*points=\"([^\"]+)\"", RegexOptions.Compiled);
 
         /// <summary>
@@ -815,12 +816,22 @@ public static class Ui
             }
             foreach (Match match in LineRegex.Matches(xml))
                 Add(geoms, $"M {match.Groups[1].Value} {match.Groups[2].Value} L {match.Groups[3].Value} {match.Groups[4].Value}");
-            foreach (Match match in RectRegex.Matches(xml))
+            foreach (Match match in RectOrEllipseRegex.Matches(xml))
             {
+                var at = AttrRegex.Matches(match.Groups[2].Value).ToDictionary(a => a.Groups[1].Value, a => a.Groups[2].Value);
+                double Num(string key) => at.TryGetValue(key, out var raw) && TryD(raw, out var v) ? v : double.NaN;
                 // A rect becomes a closed outline: move to the top-left corner, go across by the
-                // width, down by the height, then back.
-                if (TryD(match.Groups[1].Value, out var rw) && TryD(match.Groups[2].Value, out var rh) &&
-                    TryD(match.Groups[3].Value, out var rx) && TryD(match.Groups[4].Value, out var ry))
+                // width, down by the height, then back. An ellipse is drawn as the circle is, with
+                // rx and ry as its radii.
+                if (match.Groups[1].Value == "ellipse")
+                {
+                    double cx = Num("cx"), cy = Num("cy"), erx = Num("rx"), ery = Num("ry");
+                    if (!double.IsNaN(cx + cy + erx + ery))
+                        Add(geoms, $"M {cx - erx} {cy} A {erx} {ery} 0 1 0 {cx + erx} {cy} A {erx} {ery} 0 1 0 {cx - erx} {cy} Z");
+                    continue;
+                }
+                double rw = Num("width"), rh = Num("height"), rx = Num("x"), ry = Num("y");
+                if (!double.IsNaN(rw + rh + rx + ry))
                     Add(geoms, $"M {rx} {ry} H {rx + rw} V {ry + rh} H {rx} Z");
             }
             foreach (Match match in PolyRegex.Matches(xml))
