@@ -305,11 +305,10 @@ public partial class MainWindow : Window
         Helpers.SetTextScale(Math.Clamp(App.Config.TextScale, 1.0, 2.0));
         // The window font size is the base of 14 times the scale, so 1.15 gives 16.1.
         Helpers.TextScaleChanged += _ => FontSize = 14 * Helpers.TextScale;
-        // A theme change rebuilds the page host so the page is re-attached and picks up brushes
-        // for the new variant. The rebuild is posted, so it runs after the handler that raised the
-        // event has returned.
+        // A theme change rebuilds the current page so it picks up brushes for the new variant.
+        // The rebuild is posted, so it runs after the handler that raised the event has returned.
         Helpers.ThemeChanged += () =>
-            Dispatcher.UIThread.Post(RebuildPageHost);
+            Dispatcher.UIThread.Post(_shell.RebuildCurrentPage);
         // Fires when the resolved theme variant switches between Light and Dark.
         ActualThemeVariantChanged += (_, _) => Helpers.FireThemeChanged();
         FontSize = 14 * Helpers.TextScale;
