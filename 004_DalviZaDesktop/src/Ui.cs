@@ -808,11 +808,8 @@ public static class Ui
                 Add(geoms, match.Groups[1].Value);
             foreach (Match match in CircleRegex.Matches(xml))
             {
-                // Path data has no circle primitive, so a circle becomes two half-arcs. For
-                // example, cx=12 cy=12 r=10 gives "M 2 12 A 10 10 0 1 0 22 12 A 10 10 0 1 0 2 12
-                // Z".
                 if (TryD(match.Groups[1].Value, out var cx) && TryD(match.Groups[2].Value, out var cy) && TryD(match.Groups[3].Value, out var r))
-                    Add(geoms, $"M {cx - r} {cy} A {r} {r} 0 1 0 {cx + r} {cy} A {r} {r} 0 1 0 {cx - r} {cy} Z");
+                    Add(geoms, Oval(cx, cy, r, r));
             }
             foreach (Match match in LineRegex.Matches(xml))
                 Add(geoms, $"M {match.Groups[1].Value} {match.Groups[2].Value} L {match.Groups[3].Value} {match.Groups[4].Value}");
@@ -821,13 +818,12 @@ public static class Ui
                 var at = AttrRegex.Matches(match.Groups[2].Value).ToDictionary(a => a.Groups[1].Value, a => a.Groups[2].Value);
                 double Num(string key) => at.TryGetValue(key, out var raw) && TryD(raw, out var v) ? v : double.NaN;
                 // A rect becomes a closed outline: move to the top-left corner, go across by the
-                // width, down by the height, then back. An ellipse is drawn as the circle is, with
-                // rx and ry as its radii.
+                // width, down by the height, then back. An ellipse is drawn as the circle is.
                 if (match.Groups[1].Value == "ellipse")
                 {
                     double cx = Num("cx"), cy = Num("cy"), erx = Num("rx"), ery = Num("ry");
                     if (!double.IsNaN(cx + cy + erx + ery))
-                        Add(geoms, $"M {cx - erx} {cy} A {erx} {ery} 0 1 0 {cx + erx} {cy} A {erx} {ery} 0 1 0 {cx - erx} {cy} Z");
+                        Add(geoms, Oval(cx, cy, erx, ery));
                     continue;
                 }
                 double rw = Num("width"), rh = Num("height"), rx = Num("x"), ry = Num("y");
@@ -855,6 +851,13 @@ public static class Ui
             }
             return geoms;
         }
+
+        /// <summary>
+        /// Path data has no circle or ellipse primitive, so each becomes two half-arcs. For example,
+        /// cx=12 cy=12 r=10 gives "M 2 12 A 10 10 0 1 0 22 12 A 10 10 0 1 0 2 12 Z".
+        /// </summary>
+        private static string Oval(double cx, double cy, double rx, double ry) =>
+            $"M {cx - rx} {cy} A {rx} {ry} 0 1 0 {cx + rx} {cy} A {rx} {ry} 0 1 0 {cx - rx} {cy} Z";
 
         /// <summary>
         /// Invariant culture makes "1.5" parse the same under any system locale.
