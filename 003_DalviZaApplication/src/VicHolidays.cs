@@ -76,6 +76,7 @@ public static class VicHolidays
         [2028] = new[]
         {
             new DateOnly(2028,  1, 1),    // New Year's Day
+            new DateOnly(2028,  1, 3),    // New Year's Day observed (1/1/28 is Sat)
             new DateOnly(2028,  1, 26),   // Australia Day
             new DateOnly(2028,  3, 13),   // Labour Day
             new DateOnly(2028,  4, 14),   // Good Friday

@@ -343,10 +343,31 @@ public partial class App : Avalonia.Application
             Environment.ExitCode = 1;
         }
 
-        // This timer only logs after a second; the shell path never writes an image to the path
-        // argument and never closes the window.
+        // After a second the window is written to the path argument and closed, as the standalone
+        // render does; with --hold it stays open after logging.
         var kick = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        kick.Tick += (_, _) => { kick.Stop(); Log.Information("Shell render hold: {Page} at {W}x{H}", page, window.Width, window.Height); };
+        kick.Tick += (_, _) =>
+        {
+            kick.Stop();
+            Log.Information("Shell render hold: {Page} at {W}x{H}", page, window.Width, window.Height);
+            if (Program.Hold) return;
+            try
+            {
+                var scale = window.RenderScaling;
+                using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(
+                    new Avalonia.PixelSize((int)(window.Bounds.Width * scale), (int)(window.Bounds.Height * scale)),
+                    new Avalonia.Vector(96 * scale, 96 * scale));
+                bmp.Render(window);
+                using var fs = File.Create(path);
+                bmp.Save(fs);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Shell render failed");
+                if (Environment.ExitCode == 0) Environment.ExitCode = 1;
+            }
+            window.Close();
+        };
         kick.Start();
         return window;
     }
@@ -428,7 +449,7 @@ public partial class App : Avalonia.Application
                 using var bmp = new Avalonia.Media.Imaging.RenderTargetBitmap(
                     new Avalonia.PixelSize((int)(host.Bounds.Width * scale), (int)(host.Bounds.Height * scale)),
                     new Avalonia.Vector(96 * scale, 96 * scale));
-                bmp.Render(root);
+                bmp.Render(host);
                 using var fs = File.Create(path);
                 bmp.Save(fs);
                 Serilog.Log.Information("Offscreen render written: {Path}", path);

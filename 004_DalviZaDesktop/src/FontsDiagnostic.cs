@@ -139,8 +139,11 @@ namespace DalviZa.Desktop
                                            FlowDirection.LeftToRight, tf, 20, Brushes.Black);
                 var w = ft.WidthIncludingTrailingWhitespace;
                 // A zero width is taken as the face not loading; a positive width does not by
-                // itself prove the embedded face, rather than a fallback, was used.
+                // itself prove the embedded face, rather than a fallback, was used, so the face
+                // found must also carry the family's name.
                 if (w <= 0) { Console.WriteLine($"  embedded {familyName,-22} renders empty (not loaded)"); return null; }
+                if (!FontManager.Current.TryGetGlyphTypeface(tf, out var face) || !face.FamilyName.Equals(familyName, StringComparison.OrdinalIgnoreCase))
+                { Console.WriteLine($"  embedded {familyName,-22} renders with a fallback face (not loaded)"); return null; }
                 Console.WriteLine($"  embedded {familyName,-22} OK: 10 digits = {w:F1}px at 20pt");
                 return tf.FontFamily;
             }
@@ -163,14 +166,14 @@ namespace DalviZa.Desktop
             var advances = new List<double>();
             bool hasDescender = false;
             for (int c = '0'; c <= '9'; c++)
-                if (cmap.TryGetGlyph(c, out var glyph) && gt.TryGetGlyphMetrics(glyph, out var m))
+                if (cmap.TryGetGlyph(c, out var glyph) && gt.TryGetGlyphMetrics(glyph, out var m)
+                    && gt.TryGetHorizontalGlyphAdvance(glyph, out var advance))
                 {
-                    // Advance is approximated as XBearing + Width, so two digits with equal
-                    // advances but different bearings can still compare as unequal.
-                    advances.Add(m.XBearing + m.Width);
-                    // YBearing below -0.5 counts as reaching under the baseline; the half-unit
-                    // margin absorbs rounding.
-                    if (m.YBearing < -0.5) hasDescender = true;
+                    // The advance itself, not the ink's right edge, is what tabular figures share.
+                    advances.Add(advance);
+                    // The glyph's bottom edge (its top, YBearing, less its Height) below -0.5 counts
+                    // as reaching under the baseline; the half-unit margin absorbs rounding.
+                    if (m.YBearing - m.Height < -0.5) hasDescender = true;
                 }
             advances.Sort();
             // Tabular requires all ten digits to map to glyphs and their spread to stay under 0.5;

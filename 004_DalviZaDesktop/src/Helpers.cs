@@ -44,7 +44,7 @@ namespace DalviZa.Desktop
                     // parent directory, which is null for a drive root.
                     var isFile = File.Exists(absolutePath);
                     Process.Start(new ProcessStartInfo("explorer.exe",
-                        isFile ? $"/select,{absolutePath}" : $"/open,{Path.GetDirectoryName(absolutePath)}")
+                        isFile ? $"/select,\"{absolutePath}\"" : $"/open,\"{Path.GetDirectoryName(absolutePath)}\"")
                         { UseShellExecute = true });
                 }
                 else

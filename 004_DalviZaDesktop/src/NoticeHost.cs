@@ -60,7 +60,7 @@ public sealed class NoticeHost : Border
 
     /// <summary>Success message that fades, or an error with Copy details.</summary>
     public void Show(bool ok, string okMessage, string? errorDetails = null)
-        => Show(ok ? NoticeTone.Ok : NoticeTone.Error, ok ? okMessage : errorDetails ?? okMessage);
+        => Show(ok ? NoticeTone.Ok : NoticeTone.Error, ok ? okMessage : errorDetails ?? okMessage, ok ? null : errorDetails);
 
     public void Show(NoticeTone tone, string message, string? details = null)
     {
@@ -108,15 +108,15 @@ public sealed class NoticeHost : Border
         _fadeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(holdSeconds) };
         _fadeTimer.Tick += (_, _) =>
         {
-            // The hold fires once; the field is nulled so StopFade sees no pending hold once the
-            // fade has begun.
+            // The hold fires once; the field then holds the fade's step timer, so StopFade also
+            // stops a fade in flight.
             _fadeTimer?.Stop();
             _fadeTimer = null;
             // With reduced motion the strip hides at once, and opacity is put back to 1 so the
             // next Show starts fully opaque.
             if (App.Config.ReduceMotion) { IsVisible = false; Opacity = 1; return; }
             // 180ms fade by stepping opacity off the dispatcher timer.
-            var step = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
+            var step = _fadeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
             int elapsed = 0;
             step.Tick += (_, _) =>
             {

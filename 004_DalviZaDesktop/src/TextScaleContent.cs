@@ -17,11 +17,23 @@ public class TextScaleContent : LayoutTransformControl
     public TextScaleContent()
     {
         LayoutTransform = _scale;
-        // The handler stays subscribed for the life of the static event, so each instance is kept
-        // alive by it.
-        Helpers.TextScaleChanged += Apply;
         // Applies the current scale immediately so the first layout already uses it.
         Apply(Helpers.TextScale);
+    }
+
+    // The static event holds the handler only while the page is shown, so a discarded page can be
+    // collected; a page shown again picks up the scale set meanwhile.
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        Helpers.TextScaleChanged += Apply;
+        Apply(Helpers.TextScale);
+    }
+
+    protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        Helpers.TextScaleChanged -= Apply;
     }
 
     private void Apply(double s)

@@ -130,14 +130,17 @@ public static class Ui
                     VerticalAlignment = VerticalAlignment.Center,
                 });
 
-            // This button gets content and a click handler only when an explainer is given.
-            // Otherwise it sits in the row empty.
-            infoButton = new Button
+            // This button is added only when an explainer is given; it gets its content and click
+            // handler below.
+            if (!string.IsNullOrWhiteSpace(explainer))
             {
-                Classes = { "ghost" }, Width = 22, Height = 22, Padding = new Thickness(0),
-                VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 1, 0, 0),
-            };
-            row.Children.Add(infoButton);
+                infoButton = new Button
+                {
+                    Classes = { "ghost" }, Width = 22, Height = 22, Padding = new Thickness(0),
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 1, 0, 0),
+                };
+                row.Children.Add(infoButton);
+            }
             col.Children.Add(row);
         }
 
@@ -828,26 +831,24 @@ public static class Ui
                 }
                 double rw = Num("width"), rh = Num("height"), rx = Num("x"), ry = Num("y");
                 if (!double.IsNaN(rw + rh + rx + ry))
-                    Add(geoms, $"M {rx} {ry} H {rx + rw} V {ry + rh} H {rx} Z");
+                    Add(geoms, FormattableString.Invariant($"M {rx} {ry} H {rx + rw} V {ry + rh} H {rx} Z"));
             }
             foreach (Match match in PolyRegex.Matches(xml))
             {
                 var sb = new System.Text.StringBuilder("M ");
                 var first = true;
-                foreach (var pair in System.Text.RegularExpressions.Regex.Split(match.Groups[1].Value.Trim(), @"\s+"))
+                // Numbers are taken in x, y pairs whether commas or spaces separate them, so
+                // "3,6 9,12 15,6" and "3 6 9 12 15 6" both become "M 3 6 L 9 12 L 15 6".
+                var nums = System.Text.RegularExpressions.Regex.Split(match.Groups[1].Value.Trim(), @"[\s,]+");
+                for (var i = 0; i + 1 < nums.Length; i += 2)
                 {
-                    // Only comma-joined "x,y" tokens made of digits, dots, commas and minus signs
-                    // are kept. For example, "3,6 9,12 15,6" becomes "M 3 6 L 9 12 L 15 6", while
-                    // space-only coordinates such as "3 6 9 12" yield no points.
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(pair, @"^[0-9.,-]+$")) continue;
-                    var xy = pair.Split(',');
-                    if (xy.Length < 2) continue;
-                    sb.Append(first ? xy[0] : " L " + xy[0]);
-                    sb.Append($" {xy[1]}");
+                    if (!TryD(nums[i], out var x) || !TryD(nums[i + 1], out var y)) continue;
+                    sb.Append(first ? "" : " L ").Append(FormattableString.Invariant($"{x} {y}"));
                     first = false;
                 }
-                // A polyline with no usable point adds nothing, so it never produces a bare "M ".
-                if (!first) Add(geoms, sb.ToString());
+                // A polyline with no usable point adds nothing, so it never produces a bare "M "; a
+                // polygon is closed back to its first point.
+                if (!first) Add(geoms, sb + (match.Value.StartsWith("<polygon") ? " Z" : ""));
             }
             return geoms;
         }
@@ -857,7 +858,7 @@ public static class Ui
         /// cx=12 cy=12 r=10 gives "M 2 12 A 10 10 0 1 0 22 12 A 10 10 0 1 0 2 12 Z".
         /// </summary>
         private static string Oval(double cx, double cy, double rx, double ry) =>
-            $"M {cx - rx} {cy} A {rx} {ry} 0 1 0 {cx + rx} {cy} A {rx} {ry} 0 1 0 {cx - rx} {cy} Z";
+            FormattableString.Invariant($"M {cx - rx} {cy} A {rx} {ry} 0 1 0 {cx + rx} {cy} A {rx} {ry} 0 1 0 {cx - rx} {cy} Z");
 
         /// <summary>
         /// Invariant culture makes "1.5" parse the same under any system locale.

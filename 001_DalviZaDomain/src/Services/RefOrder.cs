@@ -51,8 +51,9 @@ public static class RefOrder
         // One is a prefix of the other — the shorter sorts first.
         int lc = (a.Length - i).CompareTo(b.Length - j);
         if (lc != 0) return lc;
-        // Equal under the above: settle on a stable ordinal tiebreak so the order is total.
-        return string.CompareOrdinal(a[i..], b[j..]);
+        // Equal under the above (case, leading zeros): settle on a stable ordinal tiebreak of the
+        // whole strings so the order is total.
+        return string.CompareOrdinal(a, b);
     }
 
     private static string Digits(string s, ref int i)

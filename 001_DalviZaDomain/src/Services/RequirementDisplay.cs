@@ -184,9 +184,9 @@ public static class RequirementDisplay
                 // plain is either empty or "All conditions met." — then the stored title.
                 var plain = r.PlainSummary.Trim().TrimEnd('.');
                 // The 60-character limit keeps sentence-length plain summaries out; "All
-                // conditions met." trims to 18 characters and passes this check, so this length
-                // check alone does not exclude it.
+                // conditions met." trims to 18 characters and passes it, so it is excluded by name.
                 return plain != "" && plain.Length <= 60
+                       && !plain.Equals("All conditions met", System.StringComparison.OrdinalIgnoreCase)
                     ? (plain, DisplayTitleBasis.Wording)
                     : (r.Title, DisplayTitleBasis.Source);
 

@@ -33,8 +33,9 @@ public static class TrainingRules
         var anchor = new[] { s.S2S3InitialCompleted, s.S2S3RefresherCompleted }.Max();
         var anchorDate = anchor!.Value;
         var due = anchorDate.AddDays(365);
-        // A refresher counts as current only when it is no more than 31 days before the anchor.
-        if (s.S2S3RefresherCompleted is { } r && r >= anchorDate.AddDays(-31))
+        // A refresher counts as current only when it is no more than 31 days before the anchor and
+        // its next one is not yet past due; once it is, the overdue line below reports it.
+        if (s.S2S3RefresherCompleted is { } r && r >= anchorDate.AddDays(-31) && today <= due)
             return (due, r >= today
                 ? $"Refresher completed {r:dd MMM yyyy} — next not expected until {due:dd MMM yyyy}"
                 : $"Refresher completed {r:dd MMM yyyy}; next due {due:dd MMM yyyy}");

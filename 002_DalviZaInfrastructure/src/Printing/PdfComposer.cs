@@ -245,7 +245,9 @@ public class PdfComposer
                                 });
                                 foreach (var row in m.Evidence)
                                 {
-                                    table.Cell().Text("X");
+                                    // An empty box to tick by hand; the no-break space keeps it on
+                                    // one line in the narrow column.
+                                    table.Cell().Text("(\u00A0)");
                                     // An evidence row with an empty Ref shows the title alone
                                     // instead of a leading separator.
                                     table.Cell().Text(string.IsNullOrEmpty(row.Ref) ? row.Title : $"{row.Ref} · {row.Title}");

@@ -113,16 +113,16 @@ public sealed partial class FolioClassifier
             var score = 0.0;
             var matched = new List<string>();
 
-            // 1) Exact RemHit / UAG match in text.
-            var m = RemHitRegex().Match(text);
-            if (m.Success && c.Ref.Equals(m.Value, StringComparison.OrdinalIgnoreCase))
+            // 1) Exact RemHit / UAG match in text: any mention counts, not only the first.
+            var m = RemHitRegex().Matches(text).FirstOrDefault(x => c.Ref.Equals(x.Value, StringComparison.OrdinalIgnoreCase));
+            if (m is not null)
             {
                 score += 8; matched.Add(m.Value);
             }
-            var ms = UagHitRegex().Match(text);
             // Spaces are stripped on both sides, so "UAG 1.1" in the text equals a ref stored as
             // "UAG1.1".
-            if (ms.Success && c.Ref.Replace(" ", "").Equals(ms.Value.Replace(" ", ""), StringComparison.OrdinalIgnoreCase))
+            var ms = UagHitRegex().Matches(text).FirstOrDefault(x => c.Ref.Replace(" ", "").Equals(x.Value.Replace(" ", ""), StringComparison.OrdinalIgnoreCase));
+            if (ms is not null)
             {
                 score += 8; matched.Add(ms.Value);
             }

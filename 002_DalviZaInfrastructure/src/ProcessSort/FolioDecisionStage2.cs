@@ -32,11 +32,11 @@ public sealed class FolioDecisionStage2
     /// engine's reported identity (used for the model_version receipt).</summary>
     public sealed record Stage2Answer(string Choice, double AnswerConfidence, string Model, string ModelRevision, string Device)
     {
-        /// <summary>Engine identity, with the model revision cut to at most
-        /// 12 characters.</summary>
-        public string Identifier => ModelRevision is null
-            ? ModelName
-            : "laya-typed-decisions@" + ModelRevision[..Math.Min(12, ModelRevision.Length)];
+        /// <summary>Engine identity: the reported model, with the model revision (when there is
+        /// one) cut to at most 12 characters.</summary>
+        public string Identifier => string.IsNullOrEmpty(ModelRevision)
+            ? Model
+            : Model + "@" + ModelRevision[..Math.Min(12, ModelRevision.Length)];
     }
 
     private readonly HttpClient _http;

@@ -64,7 +64,7 @@ public sealed class FolioExtractor
             File.WriteAllText(CachePathFor(sha256, "pdfpig"), JsonSerializer.Serialize(extraction));
             return extraction;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new Extraction(fullPath, sha256, "pdfpig", false, false, $"PDF unreadable: {ex.Message}", 0, new List<Page>());
         }

@@ -84,11 +84,16 @@ public sealed class FolioHeavyOcr(string mineruCli) : FolioOcrEngine
         // stderr continuously, and reading stdout first BLOCKS until the pipe
         // closes — but the pipe closes at process exit, so the child would wedge on a
         // full stderr pipe and the read would time out.
-        Task<string> stdoutTask = process.StandardOutput.ReadToEndAsync(ct);
-        Task<string> stderrTask = process.StandardError.ReadToEndAsync(ct);
+        // A cancel kills the process tree, which ends the reads and the wait below at once.
+        Task<string> stdoutTask = process.StandardOutput.ReadToEndAsync();
+        Task<string> stderrTask = process.StandardError.ReadToEndAsync();
         // The wait is ten minutes, matching the 600 s in the message; the whole process tree is
         // killed so child workers do not outlive the call.
-        if (!process.WaitForExit(600_000))
+        bool exited;
+        using (ct.Register(() => { try { process.Kill(entireProcessTree: true); } catch { /* already gone */ } }))
+            exited = process.WaitForExit(600_000);
+        ct.ThrowIfCancellationRequested();
+        if (!exited)
         {
             try { process.Kill(entireProcessTree: true); }
             catch { /* already gone */ }

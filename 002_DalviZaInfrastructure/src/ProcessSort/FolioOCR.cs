@@ -69,12 +69,17 @@ public sealed class FolioOcr : FolioOcrEngine
         }
         // Both streams are drained asynchronously before waiting; a helper that fills a redirected
         // pipe nobody reads would block and look like a timeout.
-        var stdoutTask = proc.StandardOutput.ReadToEndAsync(ct);
-        var stderrTask = proc.StandardError.ReadToEndAsync(ct);
+        // A cancel kills the helper, which ends the reads and the wait below at once.
+        var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         // A whole-file run gets 240 s against 90 s for one page, and the message reports the limit
         // in seconds, so 90000 ms reads as "90 s".
         var timeoutMs = page is null ? 240_000 : 90_000; // whole book vs one page
-        if (!proc.WaitForExit(timeoutMs))
+        bool exited;
+        using (ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } }))
+            exited = proc.WaitForExit(timeoutMs);
+        ct.ThrowIfCancellationRequested();
+        if (!exited)
         {
             try { proc.Kill(entireProcessTree: true); } catch { }
             return new OcrResult(false, $"OCR timed out after {timeoutMs / 1000} s ({Path.GetFileName(fullPath)}).", EngineKey, 0, new());

@@ -143,6 +143,8 @@ public sealed class FolioWorkspace
             // The newest resumable batch for this source is reused and every older one is marked
             // Stopped, so each source directory keeps at most one resumable batch.
             batch = priors.OrderByDescending(b => b.StartedAtUtc).First();
+            // The reused batch publishes to the output folder chosen for this scan.
+            batch.OutputDirectory = outputDirectory;
             foreach (var stale in priors.Where(b => b.Id != batch.Id))
             {
                 stale.State = FolioBatchState.Stopped;
@@ -689,7 +691,8 @@ public sealed class FolioWorkspace
         // Everything is assembled in the staging folder first, then published with the manifest in
         // one step.
         stager.Publish(staging, json);
-        batch.State = FolioBatchState.Completed;
+        // Items left out (not approved, in review or failed) leave the batch partially published.
+        batch.State = batch.Items.All(i => i.State == FolioItemState.Published) ? FolioBatchState.Completed : FolioBatchState.PartiallyPublished;
         batch.FinishedAtUtc = DateTime.UtcNow;
         // The manifest name is fixed, and it matches the path returned below.
         batch.ManifestRelativePath = "fenvarex-folio-manifest.json";

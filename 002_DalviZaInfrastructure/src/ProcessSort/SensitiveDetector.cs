@@ -21,10 +21,10 @@ public static partial class SensitiveDetector
     private static partial Regex MedicareWords();
 
     /// <summary>
-    /// Accepts 4+4+1 digits with optional single space or hyphen separators, so "2123 45670 1" and
+    /// Accepts 4+5+1 digits with optional single space or hyphen separators, so "2123 45670 1" and
     /// "2123456701" both match.
     /// </summary>
-    [GeneratedRegex(@"\b\d{4}[\s-]?\d{4}[\s-]?\d{1}\b")]
+    [GeneratedRegex(@"\b\d{4}[\s-]?\d{5}[\s-]?\d{1}\b")]
     private static partial Regex MedicareNumberShape();
 
     [GeneratedRegex(@"\bconf(?:idential)?\b.*\b(patient|resident|consumer|clinical|pharmacotherapy)\b|\b(patient|resident|consumer|clinical|pharmacotherapy)\b.*\bconf(?:idential)?\b", RegexOptions.IgnoreCase)]
@@ -40,7 +40,7 @@ public static partial class SensitiveDetector
     /// Requires a label, then ':' or '=', then at least six non-space characters, so "password:
     /// hunter" flags but "password: abc" or prose mentioning passwords does not.
     /// </summary>
-    [GeneratedRegex(@"(?i)\b(password|passphrase|api[- ]?key|secret|credential)\b\s*[:=]\s*\S{6,}")]
+    [GeneratedRegex(@"(?i)\b(password|passphrase|api[- ]?key|secret|credentials?)\b\s*[:=]\s*\S{6,}")]
     private static partial Regex CredentialValue();
 
     // Word-BOUNDED, case-insensitive, so {manual} does not match "manually" in ordinary
@@ -53,7 +53,7 @@ public static partial class SensitiveDetector
     /// Only dd.mm.yy(yy) style with two-digit day and month; the label may come before or after the
     /// date on the same line, since '.' does not cross newlines.
     /// </summary>
-    [GeneratedRegex(@"\b\d{2}[./]\d{2}[./]\d{2,4}\b.*\b(dob|date of birth|birth date)\b|\b(dob|date of birth)\b.*\b\d{2}[./]\d{2}[./]\d{2,4}\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b\d{2}[./]\d{2}[./]\d{2,4}\b.*\b(dob|date of birth|birth date)\b|\b(dob|date of birth|birth date)\b.*\b\d{2}[./]\d{2}[./]\d{2,4}\b", RegexOptions.IgnoreCase)]
     private static partial Regex DobPaired();
 
     /// <summary>Returns reviewable flags for sensitive-content markers. Never emits the

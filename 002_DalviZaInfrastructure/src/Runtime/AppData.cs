@@ -102,9 +102,10 @@ public static class AppData
         EnsureAll();
         var root = Root;
 
-        // An existing production database, or an overridden root, means first run is over; a demo
-        // database alone does not stop migration.
-        if (File.Exists(Path.Combine(root, "fenvarex.db")) || !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("FENVAREX_DATA_DIR")))
+        // An existing production database, an earlier migration's marker, or an overridden root
+        // means first run is over; a demo database alone does not stop migration.
+        if (File.Exists(Path.Combine(root, "fenvarex.db")) || File.Exists(Path.Combine(root, ".migrated-from"))
+            || !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("FENVAREX_DATA_DIR")))
             return (root, false, null);
 
         foreach (var candidate in LegacyCandidates())

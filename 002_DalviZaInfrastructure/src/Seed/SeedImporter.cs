@@ -136,7 +136,8 @@ public class SeedImporter
                     PlainSummary = summary, SourceDocFile = sourceDoc,
                     SourceVersion = r.GetProperty("sourceVersion").GetString() ?? "",
                     WordingExcerpt = wording,
-                    Domain = ParseEnum<DomainPart>((S(r, "domain") is { Length: > 0 } d && int.TryParse(d, out int di)) ? d : "Program"),
+                    Domain = ParseEnum<DomainPart>(r.TryGetProperty("domain", out var dm)
+                        ? (dm.ValueKind == JsonValueKind.Number ? dm.GetInt32().ToString() : dm.GetString() ?? "Program") : "Program"),
                     ApplicabilityHint = ParseEnum<ApplicabilityHint>(r.TryGetProperty("applicabilityHint", out var ah) && ah.ValueKind == JsonValueKind.String ? ah.GetString() : "Unknown"),
                     AnchorFile = "", AnchorLines = "",
                     InterpretationFlagsJson = r.TryGetProperty("interpretationFlags", out var ifl) && ifl.ValueKind == JsonValueKind.Array ? JsonSerializer.Serialize(ifl) : "[]",
@@ -161,16 +162,15 @@ public class SeedImporter
                 {
                     if (e.ValueKind == JsonValueKind.Null) continue;
                     var text = e.ValueKind == JsonValueKind.String ? e.GetString() : S(e, "text");
-                    if (string.IsNullOrWhiteSpace(text) || existing.Contains(text)) continue;
+                    // Compared and remembered as stored, cut to 280 characters, so a longer text
+                    // matches its stored prefix on a later run.
+                    if (string.IsNullOrWhiteSpace(text) || existing.Contains(text[..Math.Min(text.Length, 280)])) continue;
                     _db.RequirementEvidenceExamples.Add(new RequirementEvidenceExample
                     {
                         RequirementId = id, Text = text[..Math.Min(text.Length, 280)],
                         Mandatory = e.ValueKind == JsonValueKind.Object && e.TryGetProperty("mandatory", out var mx) && mx.ValueKind == JsonValueKind.True,
                     });
-                    // The full text goes into the set, not the 280-character stored prefix.
-                    // Duplicates within one file are skipped, but on a later run a text longer
-                    // than 280 characters is compared against its stored prefix.
-                    evAdded++; existing.Add(text);
+                    evAdded++; existing.Add(text[..Math.Min(text.Length, 280)]);
                 }
             }
         }
@@ -229,10 +229,10 @@ public class SeedImporter
             // Match on the same components the seed used to derive the deterministic id.
             var kind = ParseEnum<RefKind>(r.GetProperty("refKind").GetString() ?? "Std");
             var refCode = r.GetProperty("ref").GetString() ?? "";
-            // An unparsed sourceDoc concatenates as an empty string, so the key becomes ":" + ref.
-            // This is the same fallback derivation ImportRequirements uses when the seed has no
-            // id. Requirements imported under an explicit seed Guid will not be found here.
-            var id = DeterministicId(kind.ToString(), r.GetProperty("sourceDoc").GetString() + ":" + refCode);
+            // An explicit seed Guid is the row's id, as in ImportRequirements; otherwise the same
+            // fallback derivation is used, where an unparsed sourceDoc concatenates as an empty
+            // string, so the key becomes ":" + ref.
+            var id = Guid.TryParse(key, out var seedId) ? seedId : DeterministicId(kind.ToString(), r.GetProperty("sourceDoc").GetString() + ":" + refCode);
             var rq = _db.Requirements.FirstOrDefault(x => x.Id == id);
             if (rq == null) continue;
             // Skipping unchanged rows keeps re-runs from counting updates or writing an audit
@@ -499,8 +499,10 @@ public class SeedImporter
                 if (ext is not (".pdf" or ".png")) continue;
                 var sha = e.TryGetProperty("sha256", out var sh) ? sh.GetString() ?? "" : "";
                 var size = e.TryGetProperty("size", out var sz) ? sz.GetInt64() : 0;
-                ImportFromBytes(rel, File.ReadAllBytes(rel), DisplayNameFor(rel), RoleFor(rel), VersionFor(rel), sha, "Scraped from " + url + " on 2026-10-19, fenvarex-pack manifest");
-                imported++;
+                // Manifest paths are relative to the downloads folder that holds the manifest; only
+                // rows actually inserted are counted.
+                var abs = Path.Combine(Path.GetDirectoryName(downloadsManifest)!, rel);
+                imported += ImportFromBytes(abs, File.ReadAllBytes(abs), DisplayNameFor(rel), RoleFor(rel), VersionFor(rel), sha, "Scraped from " + url + " on 2026-10-19, fenvarex-pack manifest");
             }
         }
         return imported;

@@ -60,13 +60,13 @@ public class AuthService
         };
         db.Users.Add(user);
         db.SaveChanges();
-        audit.Append(displayName, user.Id, "user.created", "user", user.Id.ToString(), "First owner/admin created");
+        audit.Append(user.DisplayName, user.Id, "user.created", "user", user.Id.ToString(), "First owner/admin created");
         return (ServiceResult.Succeed(user.Id), user);
     }
 
     public (ServiceResult, UserSession?) Login(string userName, string passphrase)
     {
-        var user = db.Users.FirstOrDefault(u => u.UserName == userName && u.IsActive);
+        var user = db.Users.FirstOrDefault(u => u.UserName == userName.Trim() && u.IsActive);
         if (user == null || !VerifyPassphrase(passphrase, user.PassphraseSalt, user.PassphraseHash, user.PassphraseIterations))
             return (ServiceResult.Fail("Sign-in failed. Check the user name and passphrase."), null);
         audit.Append(user.DisplayName, user.Id, "user.login", "user", user.Id.ToString(), "");
@@ -125,7 +125,8 @@ public class AuthService
     /// <summary>
     /// Workstation-local forgot-passphrase reset: anyone who can reach this one app sets a new
     /// passphrase for a user name (roles, data and patients untouched), ALWAYS audit-recorded.
-    /// Requires typing <see cref="ForgotConfirmPhrase"/> so it is a deliberate local act.
+    /// Requires typing <see cref="ForgotConfirmPhrase"/> so it is a deliberate local act. It proves
+    /// no identity, so it is refused for accounts that can verify releases.
     /// </summary>
     public ServiceResult ForgotPassphraseReset(string userName, string confirmation, string newPassphrase)
     {
@@ -135,6 +136,8 @@ public class AuthService
             return ServiceResult.Fail("The new passphrase must be at least 8 characters.");
         var user = db.Users.FirstOrDefault(u => u.UserName == userName.Trim() && u.IsActive);
         if (user == null) return ServiceResult.Fail("No active account with that user name.");
+        if (user.Role is UserRole.OwnerAdmin or UserRole.ManagerReviewer)
+            return ServiceResult.Fail("This account can verify releases, so its passphrase cannot be reset without proof of identity.");
         return ApplyNewPassphrase(user, "workstation", null, "user.passphrase.forgot_reset",
             "forgot-passphrase reset for '" + user.UserName + "' (roles and data unchanged)", newPassphrase);
     }

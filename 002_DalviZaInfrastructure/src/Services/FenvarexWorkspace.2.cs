@@ -177,7 +177,7 @@ public partial class FenvarexWorkspace
         {
             dbContext.SaveChanges();
             auditService.Append(session.DisplayName, session.UserId, "requirement.owner.bulk", "pharmacy", ph.Id.ToString(),
-                $"assigned={changed.Count}; to={session.UserName}");
+                $"assigned={changed.Count}; to={dbContext.Users.AsNoTracking().First(u => u.Id == userId).UserName}");
         }
         return changed.Count;
     }

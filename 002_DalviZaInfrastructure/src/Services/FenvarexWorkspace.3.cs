@@ -112,10 +112,6 @@ public partial class FenvarexWorkspace
         old.ReviewState = EvidenceReviewState.Retired;
         old.SupersededById = newId;
         old.SupersededReason = reason;
-        // Both items are re-indexed before SaveChanges. The indexer may read the store before the
-        // new state is written.
-        corpusIndexer?.IndexEvidence(old.Id);   // retired
-        corpusIndexer?.IndexEvidence(@new.Id);  // replacement
         var affected = dbContext.EvidenceLinks.Where(l => l.EvidenceItemId == oldId && l.State != LinkState.Superseded).ToList();
         // Each link is marked Rejected here, before any task is raised. The duplicate check in
         // LinkEvidence matches any existing link, so a rejected link to this old item still blocks
@@ -141,6 +137,9 @@ public partial class FenvarexWorkspace
             dbContext.Tasks.Add(re);
         }
         dbContext.SaveChanges();
+        // Both items are re-indexed after SaveChanges, so the indexer reads the new state.
+        corpusIndexer?.IndexEvidence(old.Id);   // retired
+        corpusIndexer?.IndexEvidence(@new.Id);  // replacement
         auditService.Append(session.DisplayName, session.UserId, "evidence.superseded", "evidence", oldId.ToString(),
             $"old={oldId} new={newId} reason={reason} affectedLinks={affected.Count}");
         return ServiceResult.Succeed();

@@ -281,7 +281,7 @@ public partial class FenvarexWorkspace
                 planningOnly: true, issueKey: "ISSUE-MIDCYCLE"));
             // Annual attestation rows (T&C Clause 5c) for the first three cycle years.
             for (int i = 0; i < 3; i++)
-                rows.Add(DeadlineInfo.Calculated(cycle.AddYears(i),
+                rows.Add(DeadlineInfo.Calculated(cycle.AddYears(i + 1),
                     "T&C Clause 5c — Annual Attestation Statement",
                     $"Annual attestation due at the cycle anniversary (year {i + 1})"));
         }

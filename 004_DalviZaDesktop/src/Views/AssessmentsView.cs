@@ -54,7 +54,7 @@ public class AssessmentsView : UserControl
             {
                 var kind = await Dialogs.Prompt(this, "New assessment event", "Onsite, MidCycle, ReAccreditation or Other", "Onsite");
                 if (string.IsNullOrWhiteSpace(kind)) return;
-                var date = await Dialogs.PromptDate(this, "New assessment event", "Scheduled date");
+                var (_, date) = await Dialogs.PromptDate(this, "New assessment event", "Scheduled date");
                 if (date == null) return;
                 var note = await Dialogs.Prompt(this, "New assessment event", "Note (provider, booking ref…)", "") ?? "";
                 // The kind text is passed through as typed after trimming; any check against the
@@ -62,8 +62,6 @@ public class AssessmentsView : UserControl
                 // result bar.
                 var res = App.Workspace.AddAssessmentEvent(kind.Trim(), date.Value, note, App.Session);
                 _resultBar.Show(res.Ok, "Event recorded on the timeline.", res.Error);
-                // Replacing ItemsSource can clear the grid selection, in which case LoadFindings
-                // inside LoadEvents shows an empty findings list.
                 LoadEvents();
             }),
             Ui.Btn("Mark completed").With(b => b.Click += (_, _) =>
@@ -103,8 +101,8 @@ public class AssessmentsView : UserControl
                 var severity = await Dialogs.Prompt(this, "Record finding", "Severity (free text; the program defines no taxonomy)", "") ?? "";
                 var res = App.Workspace.AddFinding(ev.Id, reqRef, desc, severity, App.Session.UserId, App.Session);
                 _resultBar.Show(res.Ok, "Finding recorded; it stays open until a corrective action closes it.", res.Error);
-                // Reloads events rather than findings alone; LoadEvents ends by calling
-                // LoadFindings for whatever row is still selected.
+                // Reloads events rather than findings alone; LoadEvents keeps the selected event and
+                // ends by calling LoadFindings for it.
                 LoadEvents();
             }),
             Ui.Btn("Close finding…").With(b => b.Click += async (_, _) =>
@@ -154,7 +152,11 @@ public class AssessmentsView : UserControl
     {
         // Dates are formatted with the current culture's month names, so the column is display
         // text only and sorts as a string.
-        _events.ItemsSource = App.Workspace.AssessmentEvents().Select(e => new EvRow(e.Id, e.Kind, e.ScheduledDate.ToString("dd MMM yyyy"), e.State, e.OutcomeRef, e.Note)).ToList();
+        // Replacing ItemsSource clears the selection, so the selected event is found again by Id.
+        var selected = (_events.SelectedItem as EvRow)?.Id;
+        var rows = App.Workspace.AssessmentEvents().Select(e => new EvRow(e.Id, e.Kind, e.ScheduledDate.ToString("dd MMM yyyy"), e.State, e.OutcomeRef, e.Note)).ToList();
+        _events.ItemsSource = rows;
+        _events.SelectedItem = rows.FirstOrDefault(r => r.Id == selected);
         LoadFindings();
     }
 

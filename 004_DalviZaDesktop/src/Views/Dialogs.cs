@@ -76,11 +76,12 @@ public static class Dialogs
         return tcs.Task.IsCompletedSuccessfully && tcs.Task.Result;
     }
 
-    /// <summary>Date answer with explicit Clear.</summary>
-    public static async Task<DateOnly?> PromptDate(Control owner, string title, string subtitle, bool required = false)
+    /// <summary>Date answer with explicit Clear; Confirmed is false when the dialog was cancelled,
+    /// so an empty date on OK can be told apart from a cancel.</summary>
+    public static async Task<(bool Confirmed, DateOnly? Date)> PromptDate(Control owner, string title, string subtitle, bool required = false)
     {
         var win = new Window { Title = title, Width = 440, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        var tcs = new TaskCompletionSource<DateOnly?>();
+        var tcs = new TaskCompletionSource<(bool, DateOnly?)>();
         var date = Ui.DateField();
         var ok = new Button { Content = "OK", Classes = { "primary" }, MinWidth = 90 };
         var clear = new Button { Content = "Clear date", MinWidth = 90 };
@@ -88,15 +89,13 @@ public static class Dialogs
         ok.Click += (_, _) =>
         {
             // With a date chosen, OK always closes and returns it.
-            if (date.SelectedDate is { } d) { tcs.TrySetResult(DateOnly.FromDateTime(d)); win.Close(); }
+            if (date.SelectedDate is { } d) { tcs.TrySetResult((true, DateOnly.FromDateTime(d))); win.Close(); }
             else if (required) { date.Opacity = 1; /* keep open, nothing chosen */ }
-            else { tcs.TrySetResult(null); win.Close(); }
+            else { tcs.TrySetResult((true, null)); win.Close(); }
         };
         // Clear only empties the field; the dialog stays open until OK or Cancel.
         clear.Click += (_, _) => date.SelectedDate = null;
-        // Cancel returns null, the same as OK on an empty optional date, so callers cannot tell
-        // the two apart.
-        cancel.Click += (_, _) => { tcs.TrySetResult(null); win.Close(); };
+        cancel.Click += (_, _) => { tcs.TrySetResult((false, null)); win.Close(); };
 
         win.Content = new StackPanel
         {
@@ -119,7 +118,7 @@ public static class Dialogs
             },
         };
         await win.ShowDialog(TopLevel.GetTopLevel(owner) as Window ?? owner as Window ?? throw new InvalidOperationException("No window host for the dialog"));
-        // A title-bar close leaves the task incomplete and yields null, the same as Cancel.
-        return tcs.Task.Status == TaskStatus.RanToCompletion ? tcs.Task.Result : null;
+        // A title-bar close leaves the task incomplete and counts as Cancel.
+        return tcs.Task.Status == TaskStatus.RanToCompletion ? tcs.Task.Result : (false, null);
     }
 }

@@ -404,10 +404,15 @@ public class DocumentsView : UserControl
     private async System.Threading.Tasks.Task ReviewSelectedAsync(EvidenceReviewState target, EvidenceRow rowArg)
     {
         string note = "";
-        // Only verification and rework ask for a note. A cancelled prompt becomes an empty note,
-        // and the update is still sent.
+        // Only verification and rework ask for a note. A cancelled prompt changes nothing, and a
+        // rework needs its reason.
         if (target == EvidenceReviewState.ManagerVerified || target == EvidenceReviewState.NeedsRework)
-            note = await Dialogs.Prompt(this, target == EvidenceReviewState.ManagerVerified ? "Verification note (optional)" : "Rework reason (required)", "Note") ?? "";
+        {
+            var entered = await Dialogs.Prompt(this, target == EvidenceReviewState.ManagerVerified ? "Verification note (optional)" : "Rework reason (required)", "Note");
+            if (entered is null) return;
+            if (target == EvidenceReviewState.NeedsRework && string.IsNullOrWhiteSpace(entered)) { _resultBar.Show(NoticeTone.Info, "A rework reason is required."); return; }
+            note = entered;
+        }
 
         var r = App.Workspace.SetEvidenceReview(rowArg.Id, target, App.Session, note);
         _resultBar.Show(r.Ok, "Review state updated.", r.Error);
@@ -534,8 +539,9 @@ public class DocumentsView : UserControl
     internal static string TitleDisplay(string title)
     {
         // A title without hyphens or underscores, including a null or blank one, is returned
-        // exactly as stored.
-        if (!string.IsNullOrWhiteSpace(title) && title.IndexOfAny(new[] { '-', '_' }) >= 0)
+        // exactly as stored, and so is one with a dot or slash, which the file-name parser would
+        // cut (a version number, an either/or phrase).
+        if (!string.IsNullOrWhiteSpace(title) && title.IndexOfAny(new[] { '-', '_' }) >= 0 && title.IndexOfAny(new[] { '.', '/', '\\' }) < 0)
             return FileNameDisplay(title);
         return title;
     }

@@ -166,7 +166,7 @@ public class FolioApproveDialog : Window
                 "deterministic-v1", "2")));
 
         var r = App.Folio.ApproveItem(_itemId,
-            App.Session, _title.Text.Trim(), _kind.Text.Trim(), targetsJson,
+            App.Session, (_title.Text ?? "").Trim(), (_kind.Text ?? "").Trim(), targetsJson,
             _patient.IsChecked == true, _attestation.Text ?? "").Item1;
         if (r.Ok) { Approved = true; Close(); return; }
         // A rejection keeps the dialog open and shows the reason in the attestation box, the field

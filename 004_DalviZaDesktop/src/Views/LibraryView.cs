@@ -174,7 +174,7 @@ public class LibraryView : UserControl, IPageSearchFocus
             foreach (var d in all)
             {
                 var (ok, pages, err) = App.TextIndex.Extract(d.Id);
-                if (ok) { done++; pagesTotal += pages; } else { failed++; firstErr = d.DisplayName + ": " + err; }
+                if (ok) { done++; pagesTotal += pages; } else { failed++; if (firstErr == "") firstErr = d.DisplayName + ": " + err; }
             }
             // Success is reported only when every document indexed. With no documents at all, 0
             // equals 0 and the success message is shown.

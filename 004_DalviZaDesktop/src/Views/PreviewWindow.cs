@@ -23,8 +23,8 @@ public sealed class PreviewWindow : Window
             Text = "The preview opens the rendered PDF in your system viewer; this is the exact file the print job submits, so what you see is what will print. In-app page thumbnails arrive in Milestone 2 once the PDF renderer shares the app's bundled Skia version.",
         };
         var open = new Button { Content = "Open PDF externally", Classes = { "primary" }, MinWidth = 170 };
-        // This call is not wrapped, so a failure here propagates from the click handler.
-        open.Click += (_, _) => Helpers.OpenWithSystemViewer(pdfPath);
+        // A failure to launch the viewer is swallowed here too, as it is on construction below.
+        open.Click += (_, _) => { try { Helpers.OpenWithSystemViewer(pdfPath); } catch { } };
         var close = new Button { Content = "Close", MinWidth = 90 };
         close.Click += (_, _) => Close();
         Content = new StackPanel

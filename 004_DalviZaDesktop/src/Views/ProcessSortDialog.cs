@@ -182,6 +182,7 @@ public class ProcessSortDialog : Window
     private async Task BulkApproveAsync()
     {
         if (_batchId is not { } batchId) { Say("Load or scan a batch first."); return; }
+        if (_working) { Say("Already working. Press Cancel run to stop."); return; }
         var session = App.Session;
         Say("Approving every clear proposal…");
         _working = true;
@@ -328,6 +329,7 @@ public class ProcessSortDialog : Window
     private async Task PublishAsync()
     {
         if (_batchId is not { } batchId) { Say("Nothing to publish yet; scan, then process, then approve files."); return; }
+        if (_working) { Say("Already working. Press Cancel run to stop."); return; }
         // Publishing runs on the UI thread, so the window is unresponsive while copies are written
         // and verified.
         var (r, manifest) = App.Folio.PublishFolio(batchId, App.Session);

@@ -285,7 +285,7 @@ public class RegistersView : UserControl
         if (_equipment.SelectedItem is not EqRow row) { _resultBar.Show(NoticeTone.Info, "Select equipment first."); return; }
         // The date prompt is passed true here, while the recall prompt passes false and treats a
         // null result as "today".
-        var date = await Dialogs.PromptDate(this, "Calibration due · " + row.Name, "Due date", true);
+        var (_, date) = await Dialogs.PromptDate(this, "Calibration due · " + row.Name, "Due date", true);
         // A null date means the dialog was dismissed, so nothing is recorded.
         if (date is null) return;
         var r = App.Workspace.SetCalibrationDue(row.Id, date.Value, App.Session);
@@ -389,9 +389,10 @@ public class RegistersView : UserControl
                 {
                     var product = await Dialogs.Prompt(this, "Record recall", "Product name", ""); if (string.IsNullOrWhiteSpace(product)) return;
                     var batch = await Dialogs.Prompt(this, "Record recall", "Batch / lot", "") ?? "";
-                    // A blank or cancelled date falls back to the local date today.
-                    var received = await Dialogs.PromptDate(this, "Record recall", "Date received (blank = today)", false) ?? DateOnly.FromDateTime(DateTime.Today);
-                    var r = App.Workspace.AddRecall(product, batch, received, "", App.Session);
+                    // A blank date falls back to the local date today; a cancelled one records nothing.
+                    var (confirmed, received) = await Dialogs.PromptDate(this, "Record recall", "Date received (blank = today)", false);
+                    if (!confirmed) return;
+                    var r = App.Workspace.AddRecall(product, batch, received ?? DateOnly.FromDateTime(DateTime.Today), "", App.Session);
                     _resultBar.Show(r.Ok, "Recall recorded (open). Close it with the stock action once resolved.", r.Error); Load();
                 })), 16);
     }

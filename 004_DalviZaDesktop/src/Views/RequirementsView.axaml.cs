@@ -238,6 +238,9 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
         if (it is null) return;
 
         SetSegment(SegmentFor(it.RefKind));
+        // SetSegment filters the list again; a requirement the filter hides is listed beside the
+        // filter's matches so it can be selected.
+        if (_items.All(i => i.Id != id)) _items.Add(it);
         // Expands the sections on the requirement's path before refilling, so the row exists in
         // the list and can be selected and scrolled to; in Areas this is both the domain and the
         // "domain · area" keys.
@@ -1240,8 +1243,9 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
             b.Click += (_, _) =>
             {
                 // Notes are written straight to the database context and audited here instead of
-                // through the workspace, and the read-only session check does not run on this
-                // path.
+                // through the workspace, so the read-only session check the workspace makes runs
+                // here first.
+                if (App.Session is not { ReadOnly: false }) { ShowResult("Read-only reviewer accounts cannot edit notes."); return; }
                 // The detail's state is loaded untracked (or made in memory when none is stored), so
                 // the stored row is looked up, or the new one added, before the change is saved.
                 var state = App.Db.RequirementStates.FirstOrDefault(s => s.Id == _detail.State.Id);
@@ -1249,9 +1253,7 @@ public partial class RequirementsView : UserControl, IPageSearchFocus
                 state.Notes = _detail.State.Notes = _notesBox.Text ?? "";
                 state.UpdatedAtUtc = DateTime.UtcNow;
                 App.Db.SaveChanges();
-                // When there is no session the audit entry records the actor as "unknown" with no
-                // user id.
-                App.Audit.Append(App.Session?.DisplayName ?? "unknown", App.Session?.UserId, "requirement.notes", "requirement", d.Requirement.Id.ToString(), "notes updated");
+                App.Audit.Append(App.Session.DisplayName, App.Session.UserId, "requirement.notes", "requirement", d.Requirement.Id.ToString(), "notes updated");
                 ShowResult("Notes saved.");
             };
         });

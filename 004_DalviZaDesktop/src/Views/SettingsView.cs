@@ -178,9 +178,17 @@ public class SettingsView : UserControl
                                : $"AUDIT CHAIN BROKEN at entry {broken}. Stop and investigate before trusting recorded actions.";
         };
         var backup = new Button { Content = "Back up database + attachments…" };
-        backup.Click += (_, _) => Backup();
+        backup.Click += async (_, _) =>
+        {
+            try { await Backup(); }
+            catch (Exception ex) { _message.Text = "Backup failed: " + ex.Message; }
+        };
         var restore = new Button { Content = "Restore from backup…", Classes = { "destructive" } };
-        restore.Click += (_, _) => RestoreAsync();
+        restore.Click += async (_, _) =>
+        {
+            try { await RestoreAsync(); }
+            catch (Exception ex) { _message.Text = "Restore failed: " + ex.Message + "\nThe current data is untouched."; }
+        };
         var integrityRow = new WrapPanel { Orientation = Orientation.Horizontal };
         integrityRow.Children.Add(verify);
         integrityRow.Children.Add(backup);

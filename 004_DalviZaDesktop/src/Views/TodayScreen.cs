@@ -474,7 +474,8 @@ public class TodayScreen
         {
             Stroke = TodayInk.Br("Brush.Muted"),
             StrokeThickness = 1.5,
-            Data = Avalonia.Media.Geometry.Parse("M 4,7 L 8,11 L 12,7"),
+            // Up, as the list starts collapsed.
+            Data = Avalonia.Media.Geometry.Parse("M 4,11 L 8,7 L 12,11"),
             Width = 14,
             Height = 12,
             VerticalAlignment = VerticalAlignment.Center,

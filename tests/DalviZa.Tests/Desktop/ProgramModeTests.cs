@@ -58,6 +58,8 @@ public class ProgramModeTests
         var fonts = Run("--fonts");
         Assert.Equal(0, fonts.Exit);
         Assert.Contains("Font.Ui", fonts.Output);
+        // The interface font's digits (DejaVu Sans here) share one advance.
+        Assert.Contains("digits raw: tabular", fonts.Output);
     }
 
     [Fact]

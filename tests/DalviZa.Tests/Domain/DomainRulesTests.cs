@@ -117,6 +117,11 @@ public class TrainingRulesTests
         Assert.Equal(new DateOnly(2025, 3, 1), refresher.DueDate);
         Assert.DoesNotContain("OVERDUE", refresher.Note);
         Assert.StartsWith("OVERDUE", TrainingRules.RefresherStatus(s, new DateOnly(2025, 3, 2)).Note);
+
+        // A recorded refresher more than a year old is overdue too.
+        s.S2S3RefresherCompleted = new DateOnly(2025, 2, 20);
+        Assert.DoesNotContain("OVERDUE", TrainingRules.RefresherStatus(s, new DateOnly(2025, 6, 1)).Note);
+        Assert.StartsWith("OVERDUE", TrainingRules.RefresherStatus(s, new DateOnly(2026, 3, 1)).Note);
     }
 }
 
@@ -143,6 +148,11 @@ public class DisplayRulesTests
         Assert.Equal(("Reviewed title", DisplayTitleBasis.Editorial), (titles[2].Title, titles[2].Basis));
         Assert.Equal(("Standard", "Service delivery", "Brush.Clay"), (titles[2].KindLabel, titles[2].DomainLabel, titles[2].AreaHueKey));
         Assert.Equal("Terms and conditions", titles[0].KindLabel);
+
+        // A green path's "All conditions met." falls back to the stored title.
+        var green = new Requirement { RefKind = RefKind.Hitlist, Ref = "H-2", Title = "Cold chain kept", PlainSummary = "All conditions met." };
+        var greenTitle = RequirementDisplay.Resolve([green], new Dictionary<string, string>())[0];
+        Assert.Equal(("Cold chain kept", DisplayTitleBasis.Source), (greenTitle.Title, greenTitle.Basis));
     }
 
     [Fact]

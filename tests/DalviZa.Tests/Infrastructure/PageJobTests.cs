@@ -26,7 +26,8 @@ public class PageJobTests
         Assert.True(w.Workspace.SetNextAction(id, "Check the booking", staff).Ok);
         var row = w.Workspace.RequirementRows(owner).Single(r => r.Id == id);
         Assert.Equal((Applicability.NotApplicable, "cora", "Check the booking"), (row.Applicability, row.OwnerName, row.NextAction));
-        Assert.True(w.Workspace.AssignAllOwnersToUser(owner.UserId, owner) > 10);
+        Assert.True(w.Workspace.AssignAllOwnersToUser(staff.UserId, owner) > 10);
+        Assert.EndsWith("to=cora", w.Db.AuditEvents.Single(e => e.Action == "requirement.owner.bulk").Details);
 
         var detail = w.Workspace.RequirementDetail(id, owner)!;
         var issue = Assert.Single(detail.RelatedIssues);

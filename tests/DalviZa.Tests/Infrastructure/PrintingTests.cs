@@ -47,7 +47,8 @@ public class PrintingTests
         Assert.Contains("1.1.2.4", text);
         Assert.Contains("Incident management", text);
         Assert.Contains("reviewed and acted on", text);
-        Assert.Contains("Incident register 2026", text);
+        // Linked evidence prints with an empty box to tick by hand.
+        Assert.Contains("( ) Incident register 2026", text);
         Assert.Contains("Review last month's incidents", text);
         Assert.Contains("Page 1 of 1", text);
     }

@@ -137,6 +137,10 @@ public class ProcessSortTests
         var (_, batchId) = b.Folio.ScanAndQueue(b.Owner, b.Source, b.Output);
         b.Folio.ProcessBatch(batchId!.Value, b.Owner);
 
+        // Published before anything is approved, the batch is only partially published.
+        Assert.True(b.Folio.PublishFolio(batchId.Value, b.Owner).Result.Ok);
+        Assert.Equal(FolioBatchState.PartiallyPublished, b.W.Db.FolioBatches.Single().State);
+
         var (approved, failed, firstFailure, evidenceIds) = b.Folio.ApproveProposed(batchId.Value, b.Owner);
         Assert.True(approved >= 1, firstFailure);
         Assert.Equal(0, failed);
@@ -149,6 +153,7 @@ public class ProcessSortTests
 
         var (published, manifestPath) = b.Folio.PublishFolio(batchId.Value, b.Owner);
         Assert.True(published.Ok, published.Error);
+        Assert.Equal(FolioBatchState.Completed, b.W.Db.FolioBatches.Single().State);
         using var manifest = JsonDocument.Parse(File.ReadAllText(manifestPath));
         var outRoot = Path.GetDirectoryName(manifestPath)!;
         var checkedFiles = 0;
@@ -173,10 +178,27 @@ public class ProcessSortTests
         var (stopped, _) = b.Folio.ProcessBatch(batchId!.Value, b.Owner, progress, cts.Token);
         Assert.False(stopped.Ok);
         Assert.Equal(FolioBatchState.Stopped, b.W.Db.FolioBatches.Single().State);
+        // Scanned again with another output folder, the resumed batch publishes there.
+        var otherOutput = Path.Combine(b.W.Root, "folio-out-2");
+        Assert.Equal(batchId, b.Folio.ScanAndQueue(b.Owner, b.Source, otherOutput).Item2);
+        Assert.Equal(otherOutput, b.W.Db.FolioBatches.Single().OutputDirectory);
 
         var (resumed, count) = b.Folio.ProcessBatch(batchId.Value, b.Owner);
         Assert.True(resumed.Ok, resumed.Error);
         Assert.DoesNotContain(b.W.Db.FolioItems, i => i.State is FolioItemState.Pending or FolioItemState.Processing);
+    }
+
+    [Fact]
+    public void Classifier_matches_every_reference_in_the_text_and_the_detector_flags_medicare_and_birth_dates()
+    {
+        var classifier = new FolioClassifier([
+            new FolioCandidate(Guid.NewGuid(), "REM-01", "Surveillance", "Fridge temperature log", "", []),
+            new FolioCandidate(Guid.NewGuid(), "REM-02", "Surveillance", "Incident register export", "", [])]);
+        Assert.Contains(classifier.Classify("Evidence for REM-01 and REM-02.", "evidence.pdf"), s => s.Ref == "REM-02");
+
+        Assert.NotEmpty(SensitiveDetector.Detect("Medicare card 2123456701", "scan.pdf"));
+        Assert.NotEmpty(SensitiveDetector.Detect("Birth date: 04.05.1961", "scan.pdf"));
+        Assert.Empty(SensitiveDetector.Detect("Fridge log 04.05.2026", "scan.pdf"));
     }
 
     /// <summary>Cancels the run as soon as the first item is reported done.</summary>

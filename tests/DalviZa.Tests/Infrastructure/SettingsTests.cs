@@ -24,6 +24,8 @@ public class SettingsTests
         var deadlines = w.Workspace.PharmacyDeadlines(true);
         Assert.Contains(deadlines, d => d.Kind == DeadlineKind.ProviderConfirmed && d.Date == new DateOnly(2027, 2, 15));
         Assert.Contains(deadlines, d => d.InterpretationIssueKey == "ISSUE-CANCELWINDOW" && d.PlanningOnly);
+        // The first annual attestation falls on the first anniversary of the cycle start.
+        Assert.Contains(deadlines, d => d.Date == new DateOnly(2026, 3, 1) && d.Explanation.EndsWith("(year 1)"));
         Assert.DoesNotContain(w.Workspace.PharmacyDeadlines(false), d => d.PlanningOnly);
         Assert.Equal(new DateOnly(2027, 2, 15), w.Workspace.TodayBrief(today).Featured!.Date);
         Assert.Equal("Riverside Pharmacy", w.Workspace.EnsurePharmacy(false).Name);

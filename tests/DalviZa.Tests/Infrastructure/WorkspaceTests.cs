@@ -28,9 +28,12 @@ public class SignInTests
         Assert.True(w.Auth.ResetStaffPassphrase(owner, "sam", "sam's new phrase").Ok);
         Assert.True(w.Auth.Login("sam", "sam's new phrase").Item1.Ok);
 
-        Assert.False(w.Auth.ForgotPassphraseReset("owner", "reset please", "recovered phrase").Ok);
-        Assert.True(w.Auth.ForgotPassphraseReset("owner", AuthService.ForgotConfirmPhrase, "recovered phrase").Ok);
-        Assert.True(w.Auth.Login("owner", "recovered phrase").Item1.Ok);
+        Assert.False(w.Auth.ForgotPassphraseReset("sam", "reset please", "recovered phrase").Ok);
+        Assert.True(w.Auth.ForgotPassphraseReset("sam", AuthService.ForgotConfirmPhrase, "recovered phrase").Ok);
+        Assert.True(w.Auth.Login(" sam ", "recovered phrase").Item1.Ok);
+        // The forgot reset proves no identity, so an account that can verify releases is refused.
+        Assert.False(w.Auth.ForgotPassphraseReset("owner", AuthService.ForgotConfirmPhrase, "taken over!!").Ok);
+        Assert.False(w.Auth.Login("owner", "taken over!!").Item1.Ok);
     }
 }
 
@@ -78,6 +81,23 @@ public class SeedAndEvidenceTests
         Assert.Contains(w.Search.Query("dispensing"), r => r.RefCode == "1.1.2.4");
         w.Seeds().ImportAll();
         Assert.Equal(2, w.Db.Requirements.Count());
+    }
+
+    [Fact]
+    public void Seed_anchors_follow_explicit_ids_and_remote_items_keep_their_domain_and_long_examples_once()
+    {
+        using var w = new Workbench();
+        w.WriteSeed("requirements.json", """[{ "id": "6f1d3c2a-0000-4000-8000-000000000001", "refKind": "Std", "ref": "2.3.1", "sourceDoc": "std.pdf", "title": "Cold chain" }]""");
+        w.WriteSeed("page-anchors.json", """[{ "id": "6f1d3c2a-0000-4000-8000-000000000001", "page": 7, "verified": true }]""");
+        var example = new string('x', 300);
+        w.WriteSeed("remote-assessment.json", $$"""{ "requirements": [{ "refKind": "Surveillance", "ref": "REM-09", "sourceDoc": "round", "sourceVersion": "v1", "domain": "Domain2", "evidenceExamples": ["{{example}}"] }] }""");
+        w.Seeds().ImportAll();
+        w.Seeds().ImportAll();
+
+        Assert.Equal((7, true), (w.Db.Requirements.Single(r => r.Ref == "2.3.1").AnchorPage, w.Db.Requirements.Single(r => r.Ref == "2.3.1").AnchorVerified));
+        var remote = w.Db.Requirements.Single(r => r.Ref == "REM-09");
+        Assert.Equal(DomainPart.Domain2, remote.Domain);
+        Assert.Single(w.Db.RequirementEvidenceExamples.Where(x => x.RequirementId == remote.Id));
     }
 
     [Fact]

@@ -46,9 +46,9 @@ public class YearAheadStrip : Control
     private Rect HitRect(TodayViewModel.MonthMark mark)
     {
         var (x, y) = MarkPoint(mark);
-        // The hit box is 18 wide and 20 tall, centred horizontally on the mark and starting 12
-        // above its top.
-        return new Rect(x - 9, y - 12, 18, 20);
+        // The hit box is 18 wide, centred horizontally on the mark, starting 12 above its top and
+        // reaching its foot, where a tall mark's shape is drawn.
+        return new Rect(x - 9, y - 12, 18, 12 + (mark.Tall ? 34 : 12));
     }
     private (double x, double y) MarkPoint(TodayViewModel.MonthMark mark)
     {
