@@ -40,7 +40,7 @@ public static partial class SensitiveDetector
     /// Requires a label, then ':' or '=', then at least six non-space characters, so "password:
     /// hunter" flags but "password: abc" or prose mentioning passwords does not.
     /// </summary>
-    [GeneratedRegex(@"(?i)\b(password|passphrase|api[- ]?key|secret|credentials?)\b\s*[:=]\s*\S{6,}")]
+    [GeneratedRegex(@"(?i)\b(password|passphrase|api[- ]?key|secret|credential)\b\s*[:=]\s*\S{6,}")]
     private static partial Regex CredentialValue();
 
     // Word-BOUNDED, case-insensitive, so {manual} does not match "manually" in ordinary

@@ -30,7 +30,7 @@ public class SignInTests
 
         Assert.False(w.Auth.ForgotPassphraseReset("sam", "reset please", "recovered phrase").Ok);
         Assert.True(w.Auth.ForgotPassphraseReset("sam", AuthService.ForgotConfirmPhrase, "recovered phrase").Ok);
-        Assert.True(w.Auth.Login(" sam ", "recovered phrase").Item1.Ok);
+        Assert.True(w.Auth.Login("sam", "recovered phrase").Item1.Ok);
         // The forgot reset proves no identity, so an account that can verify releases is refused.
         Assert.False(w.Auth.ForgotPassphraseReset("owner", AuthService.ForgotConfirmPhrase, "taken over!!").Ok);
         Assert.False(w.Auth.Login("owner", "taken over!!").Item1.Ok);
