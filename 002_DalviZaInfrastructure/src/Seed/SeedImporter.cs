@@ -162,15 +162,17 @@ public class SeedImporter
                 {
                     if (e.ValueKind == JsonValueKind.Null) continue;
                     var text = e.ValueKind == JsonValueKind.String ? e.GetString() : S(e, "text");
+                    if (string.IsNullOrWhiteSpace(text)) continue;
                     // Compared and remembered as stored, cut to 280 characters, so a longer text
                     // matches its stored prefix on a later run.
-                    if (string.IsNullOrWhiteSpace(text) || existing.Contains(text[..Math.Min(text.Length, 280)])) continue;
+                    var stored = text[..Math.Min(text.Length, 280)];
+                    if (existing.Contains(stored)) continue;
                     _db.RequirementEvidenceExamples.Add(new RequirementEvidenceExample
                     {
-                        RequirementId = id, Text = text[..Math.Min(text.Length, 280)],
+                        RequirementId = id, Text = stored,
                         Mandatory = e.ValueKind == JsonValueKind.Object && e.TryGetProperty("mandatory", out var mx) && mx.ValueKind == JsonValueKind.True,
                     });
-                    evAdded++; existing.Add(text[..Math.Min(text.Length, 280)]);
+                    evAdded++; existing.Add(stored);
                 }
             }
         }
